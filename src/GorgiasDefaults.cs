@@ -7,6 +7,20 @@ namespace MelveVo.Plugin.Misc.Gorgias
 {
     public static class GorgiasDefaults
     {
+        #region Plugin
+
+        public const string SystemName = "MelveVo.Misc.Gorgias";
+
+        // Admin page of the plugin settings.
+        public const string ConfigurationRouteName = "Admin/GorgiasSettings/Configure";
+
+        public static class ViewPaths
+        {
+            public const string Configure = "Configure";
+        }
+
+        #endregion
+
         #region Task
 
         public const string TaskType = "MelveVo.Plugin.Misc.Gorgias.GorgiasTask";
@@ -31,6 +45,25 @@ namespace MelveVo.Plugin.Misc.Gorgias
         // Identifies the source in Gorgias API logs.
         public const string UserAgent = "MelveVo-nopCommerce-Gorgias/1.00";
 
+        // Gorgias REST API: paths relative to the API base, request details and limits.
+        public const string Scheme = "Basic";
+        public const string JsonMediaType = "application/json";
+        public const string JsonContentType = "application/json";
+        public const string AccountPath = "account";
+        public const string CustomersPath = "customers";
+        public const string TicketsPath = "tickets";
+        public const string MessagesPath = "/messages";
+        public const string HttpIntegrationsPath = "integrations";
+        public const string WidgetsPath = "widgets";
+        public const string IntegrationApiUrl = "https://{subdomain}.gorgias.com/api/integrations/{integration_id}";
+        public const int ProbeLimit = 1;
+        public const int DefaultLimit = 30;
+        public const string InternalNoteChannel = "internal-note";
+        public const string InternalNoteVia = "api";
+
+        // The widget's header link: the store's admin order list.
+        public const string StorefrontWidgetApiRoute = "Admin/Order/List";
+
         #endregion
 
         #region HTTP and rate limiting
@@ -47,6 +80,22 @@ namespace MelveVo.Plugin.Misc.Gorgias
 
         public const string CallLimitHeaderName = "X-Gorgias-Account-Api-Call-Limit";
         public const string TokenHeaderName = "X-Gorgias-Token";
+
+        // The HTTP integration sends the sidebar token in the header the endpoints read.
+        public const string SidebarSignatureHeader = TokenHeaderName;
+
+        public const string SecretMask = "****";
+
+        // Hints appended to API errors.
+        public const string CloudRestrictionHint = " Check the API username and key (Gorgias: Settings > REST API).";
+        public const string AgentScopeHint = " The Gorgias user of the API key is not allowed to do this.";
+        public const string DeadlockHint = " The Gorgias rate limit was reached; the request is retried later.";
+        public const string NoCredentialsError = "Gorgias API credentials are not configured.";
+
+        // Endpoint statuses answered to Gorgias.
+        public const string Unauthorized = "unauthorized";
+        public const string PluginUninstalled = "disabled";
+        public const string InvalidLicense = "invalid-license";
 
         public const int HttpIntegrationTimeoutSeconds = 5;
 
@@ -151,6 +200,19 @@ namespace MelveVo.Plugin.Misc.Gorgias
         public const int MinQuestionLength = 10;
         public const int MaxQuestionLength = 4000;
         public const int MaxSubjectLength = 255;
+
+        public const string OrderQuestionSubjectVariableOrderNumber = "{OrderNumber}";
+        public const string OrderQuestionSubjectVariableStoreName = "{StoreName}";
+        public const string OrderQuestionSubjectVariableCustomerName = "{CustomerName}";
+
+        #endregion
+
+        #region Install defaults
+
+        public const string DefaultExternalIdPrefix = "nop-";
+        public const string DefaultChatHiddenPages = "/checkout\r\n/onepagecheckout";
+        public const string DefaultOrderQuestionTags = "order-question";
+        public const string DefaultOrderQuestionSubjectTemplate = "Question about order #{OrderNumber} ({StoreName})";
 
         #endregion
 

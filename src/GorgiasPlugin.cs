@@ -186,14 +186,14 @@ namespace MelveVo.Plugin.Misc.Gorgias
             }
 
             // Customer sync queue task, runs every 10 minutes.
-            var existingTask = await _scheduleTaskService.GetTaskByTypeAsync(GorgiasDefaults.SyncTaskType);
+            var existingTask = await _scheduleTaskService.GetTaskByTypeAsync(GorgiasDefaults.TaskType);
             if (existingTask is null)
             {
                 await _scheduleTaskService.InsertTaskAsync(new ScheduleTask
                 {
-                    Name = GorgiasDefaults.SyncTaskName,
+                    Name = GorgiasDefaults.TaskName,
                     Seconds = 600,
-                    Type = GorgiasDefaults.SyncTaskType,
+                    Type = GorgiasDefaults.TaskType,
                     Enabled = true,
                     StopOnError = false
                 });
@@ -215,7 +215,7 @@ namespace MelveVo.Plugin.Misc.Gorgias
 
             #region Uninstall widget, component and scheduled task
             // scheduled task
-            var checkoutOrdersTask = await _scheduleTaskService.GetTaskByTypeAsync(GorgiasDefaults.SyncTaskType);
+            var checkoutOrdersTask = await _scheduleTaskService.GetTaskByTypeAsync(GorgiasDefaults.TaskType);
             if (checkoutOrdersTask is not null)
                 await _scheduleTaskService.DeleteTaskAsync(checkoutOrdersTask);
             

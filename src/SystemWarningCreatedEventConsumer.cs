@@ -34,7 +34,7 @@ public class SystemWarningCreatedEventConsumer
         eventMessage.SystemWarnings.Add(new()
         {
             Level = SystemWarningLevel.CopyrightRemovalKey,
-            Text = $"{PluginLog.SystemName} Plugin -\n{message}",
+            Text = $"{GorgiasDefaults.SystemName} Plugin -\n{message}",
             DontEncode = true
         });
     }

@@ -75,7 +75,7 @@ namespace MelveVo.Plugin.Misc.Gorgias.Controllers
         public async Task<IActionResult> Sidebar()
         {
             var stopwatch = Stopwatch.StartNew();
-            var authorization = await _authorizer.AuthorizeAsync(Request, requireApiKey: false);
+            var authorization = await _authorizer.AuthorizeAsync(Request, actions: false);
             var store = new SidebarStore
             {
                 Id = authorization.Store?.Id ?? 0,
@@ -128,7 +128,7 @@ namespace MelveVo.Plugin.Misc.Gorgias.Controllers
                         settings,
                         authorization.Store!.Id,
                         GorgiasLogType.Sidebar,
-                        GorgiasLogLevel.Info,
+                        GorgiasLogLevel.Success,
                         $"Served cached sidebar response for {email} in {stopwatch.ElapsedMilliseconds} ms.");
                 }
                 else if (response?.Found == true)
@@ -137,7 +137,7 @@ namespace MelveVo.Plugin.Misc.Gorgias.Controllers
                         settings,
                         authorization.Store.Id,
                         GorgiasLogType.Sidebar,
-                        GorgiasLogLevel.Info,
+                        GorgiasLogLevel.Success,
                         $"Built sidebar response for {email} ({response.Orders.Count} orders, {stopwatch.ElapsedMilliseconds} ms)." + (response.Truncated ? " (truncated)" : string.Empty),
                         GorgiasHttpClient.Truncate(json, 20000),
                         response.Customer?.Id ?? 0);
@@ -193,7 +193,7 @@ namespace MelveVo.Plugin.Misc.Gorgias.Controllers
         private async Task<IActionResult> ExecuteActionAsync(GorgiasOrderAction action)
         {
             var stopwatch = Stopwatch.StartNew();
-            var authorization = await _authorizer.AuthorizeAsync(Request, requireApiKey: true);
+            var authorization = await _authorizer.AuthorizeAsync(Request, actions: true);
 
             if (!authorization.IsAuthorized)
             {

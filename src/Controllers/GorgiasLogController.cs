@@ -102,7 +102,7 @@ public class GorgiasLogController : BaseAdminController
             logLevelId: searchModel.LogLevelId > 0 ? searchModel.LogLevelId : null,
             customerId: searchModel.CustomerId > 0 ? searchModel.CustomerId : null,
             orderId: searchModel.OrderId > 0 ? searchModel.OrderId : null,
-            logMessage: searchModel.SearchText,
+            searchText: searchModel.SearchText,
             pageIndex: searchModel.Page - 1,
             pageSize: searchModel.PageSize);
 

@@ -13,8 +13,7 @@ namespace MelveVo.Plugin.Misc.Gorgias.Controllers;
 /// <summary>
 /// Represents plugin settings controller
 /// </summary>
-public partial class GorgiasSettingsController( IGorgiasService gorgiasService, INotificationService notificationService )
-    : BaseAdminController
+public partial class GorgiasSettingsController : BaseAdminController
 {
     /// <summary>
     /// Prepare select list items of an enum
@@ -34,9 +33,9 @@ public partial class GorgiasSettingsController( IGorgiasService gorgiasService, 
     /// </summary>
     private async Task CheckLicenceAsync()
     {
-        var message = await gorgiasService.GetMessageAboutLicenceAsync();
+        var message = await _testDataPlugin.GetMessageAboutLicenceAsync();
         // A null or empty message means there is nothing to report, so no notification is added.
         if ( !string.IsNullOrEmpty( message ) )
-            notificationService.ErrorNotification( message, true );
+            _notificationService.ErrorNotification( message, true );
     }
 }

@@ -22,7 +22,7 @@ namespace MelveVo.Plugin.Misc.Gorgias.Controllers
             var settings = await _settingService.LoadSettingAsync<GorgiasSettings>(storeScope);
 
             var gorgiasSettings = storeScope > 0 ? await _settingService.LoadSettingAsync<GorgiasSettings>(0) : settings;
-            var hasApiCredentials = _portalService.HasApiCredentials(settings);
+            var hasApiCredentials = _gorgiasService.HasApiCredentials(settings);
 
             var model = new ConfigurationModel
             {
@@ -85,16 +85,16 @@ namespace MelveVo.Plugin.Misc.Gorgias.Controllers
                 LogRetentionDays = gorgiasSettings.LogRetentionDays,
                 showDebugInfo = gorgiasSettings.showDebugInfo,
                 SerialNumber = gorgiasSettings.SerialNumber,
-                LicenseStatus = await _licenseService.GetLicenseStatusAsync(),
-                StoreUrl = await _licenseService.GetStoreUrlAsync(),
-                TrialPeriodEnd = _licenseService.GetTrialPeriodEnd()
+                LicenseStatus = await _testDataPlugin.GetLicenseStatusAsync(),
+                StoreUrl = await _testDataPlugin.GetStoreUrlAsync(),
+                TrialPeriodEnd = _testDataPlugin.GetTrialPeriodEnd()
             };
 
-            model.AvailableLogModes = await PrepareEnumSelectListAsync(settings.LogMode);
-            model.EndpointRows = await _gorgiasConfigurationPreparationService.PrepareEndpointRowsAsync(storeScope);
+            model.AvailableLogModes = await GetSelectItemsAsync(settings.LogMode);
+            model.EndpointRows = await _modelFactory.PrepareEndpointRowsAsync(storeScope);
             model.HttpsWarning = model.EndpointRows.Any(row => !row.IsHttps);
             model.CurlExample = GorgiasModelFactory.GetCurlExample(model.EndpointRows.FirstOrDefault());
-            model.ActionRows = await _gorgiasConfigurationPreparationService.PrepareActionRowsAsync(
+            model.ActionRows = await _modelFactory.PrepareActionRowsAsync(
                 settings,
                 model.EndpointRows.FirstOrDefault()?.StoreUrl);
 

@@ -34,13 +34,13 @@ public partial class GorgiasSettingsController : BaseAdminController
         }
 
         await _settingService.ClearCacheAsync();
-        await _nopMemoryCacheManager.RemoveAsync(NopSettingsDefaults.SettingsAllAsDictionaryCacheKey);
+        await _staticCacheManager.RemoveAsync(NopSettingsDefaults.SettingsAllAsDictionaryCacheKey);
 
         await _logService.LogAsync(
             settings,
             storeScope,
-            GorgiasLogType.Install,
-            GorgiasLogLevel.Info,
+            GorgiasLogType.Setup,
+            GorgiasLogLevel.Success,
             $"Token regenerated for {(actions ? "Actions" : "Sidebar")}: {GorgiasHttpClient.Mask(token)}");
 
         _notificationService.SuccessNotification(await _localizationService.GetResourceAsync("Plugins.Misc.Gorgias.Token.Regenerate.Confirmed"));

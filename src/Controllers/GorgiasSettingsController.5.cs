@@ -19,7 +19,7 @@ public partial class GorgiasSettingsController : BaseAdminController
 {
     public async Task<bool> SaveAsync(int storeScope, ConfigurationModel model)
     {
-        var settings = await settingService.LoadSettingAsync<GorgiasSettings>(storeScope);
+        var settings = await _settingService.LoadSettingAsync<GorgiasSettings>(storeScope);
 
         settings.Enabled = model.Enabled;
 
@@ -75,7 +75,7 @@ public partial class GorgiasSettingsController : BaseAdminController
         settings.ChatAppId = GorgiasModelFactory.NormalizeChatAppId(model.ChatAppId);
         settings.ChatInstallSnippet = model.ChatInstallSnippet?.Trim() ?? string.Empty;
         settings.ChatIdentifyCustomer = model.ChatIdentifyCustomer;
-        settings.ChatHiddenPages = JoinHiddenPages(model.ChatHiddenPages);
+        settings.ChatHiddenPages = NormalizeTrackedPageViews(model.ChatHiddenPages);
         settings.ChatRequireCookieConsent = model.ChatRequireCookieConsent;
         settings.OrderQuestionEnabled = model.OrderQuestionEnabled;
         settings.OrderQuestionTags = model.OrderQuestionTags?.Trim() ?? string.Empty;
@@ -83,19 +83,19 @@ public partial class GorgiasSettingsController : BaseAdminController
             ? "{orderId}来自：{email}: {orderStatus} 订单"
             : model.OrderQuestionSubjectTemplate.Trim();
         settings.OrderQuestionMinutesBetweenTickets = Math.Clamp(model.OrderQuestionMinutesBetweenTickets, 0, 1440);
-        settings.LogMode = ToEnum<IntegrationLogMode>(model.LogModeId, IntegrationLogMode.All);
+        settings.LogMode = ParseEnum<IntegrationLogMode>(model.LogModeId, IntegrationLogMode.All);
         settings.LogRetentionDays = Math.Max(0, model.LogRetentionDays);
         settings.showDebugInfo = model.showDebugInfo;
         settings.SerialNumber = model.SerialNumber?.Trim() ?? string.Empty;
 
-        await settingService.SaveSettingAsync(settings, x => x.LogRetentionDays, clearCache: false);
-        await settingService.SaveSettingAsync(settings, x => x.showDebugInfo, clearCache: false);
-        await settingService.SaveSettingAsync(settings, x => x.SerialNumber, clearCache: false);
+        await _settingService.SaveSettingAsync(settings, x => x.LogRetentionDays, clearCache: false);
+        await _settingService.SaveSettingAsync(settings, x => x.showDebugInfo, clearCache: false);
+        await _settingService.SaveSettingAsync(settings, x => x.SerialNumber, clearCache: false);
 
-        await settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.Enabled, model.Enabled_OverrideForStore, storeScope, false);
-        await settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.Subdomain, model.Subdomain_OverrideForStore, storeScope, false);
-        await settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.ApiUsername, model.ApiUsername_OverrideForStore, storeScope, false);
-        await settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.ApiKey, model.ApiKey_OverrideForStore || (storeScope > 0 && apiKeyChanged), storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.Enabled, model.Enabled_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.Subdomain, model.Subdomain_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.ApiUsername, model.ApiUsername_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.ApiKey, model.ApiKey_OverrideForStore || (storeScope > 0 && apiKeyChanged), storeScope, false);
 
         if (credentialsChanged)
         {
@@ -104,58 +104,58 @@ public partial class GorgiasSettingsController : BaseAdminController
             settings.ConnectionTestedOnUtc = null;
 
             var overrideCredentials = model.ApiKey_OverrideForStore || storeScope > 0;
-            await settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.AccountName, overrideCredentials, storeScope, false);
-            await settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.AccountDomain, overrideCredentials, storeScope, false);
-            await settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.ConnectionTestedOnUtc, overrideCredentials, storeScope, false);
+            await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.AccountName, overrideCredentials, storeScope, false);
+            await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.AccountDomain, overrideCredentials, storeScope, false);
+            await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.ConnectionTestedOnUtc, overrideCredentials, storeScope, false);
         }
 
-        await settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.SidebarEnabled, model.SidebarEnabled_OverrideForStore, storeScope, false);
-        await settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.SidebarToken, model.SidebarToken_OverrideForStore, storeScope, false);
-        await settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.SidebarOrdersCount, model.SidebarOrdersCount_OverrideForStore, storeScope, false);
-        await settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.SidebarIncludeItems, model.SidebarIncludeItems_OverrideForStore, storeScope, false);
-        await settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.SidebarIncludeShipments, model.SidebarIncludeShipments_OverrideForStore, storeScope, false);
-        await settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.SidebarIncludeAddresses, model.SidebarIncludeAddresses_OverrideForStore, storeScope, false);
-        await settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.SidebarIncludeReturnRequests, model.SidebarIncludeReturnRequests_OverrideForStore, storeScope, false);
-        await settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.SidebarIncludeCustomerNotes, model.SidebarIncludeCustomerNotes_OverrideForStore, storeScope, false);
-        await settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.SidebarSearchAllStores, model.SidebarSearchAllStores_OverrideForStore, storeScope, false);
-        await settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.SidebarCacheSeconds, model.SidebarCacheSeconds_OverrideForStore, storeScope, false);
-        await settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.GorgiasIntegrationId, model.GorgiasIntegrationId_OverrideForStore, storeScope, false);
-        await settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.GorgiasWidgetId, model.GorgiasWidgetId_OverrideForStore, storeScope, false);
-        await settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.ActionsEnabled, model.ActionsEnabled_OverrideForStore, storeScope, false);
-        await settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.ActionsToken, model.ActionsToken_OverrideForStore, storeScope, false);
-        await settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.AllowCancelOrder, model.AllowCancelOrder_OverrideForStore, storeScope, false);
-        await settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.AllowRefund, model.AllowRefund_OverrideForStore, storeScope, false);
-        await settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.AllowPartialRefund, model.AllowPartialRefund_OverrideForStore, storeScope, false);
-        await settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.AllowOfflineRefund, model.AllowOfflineRefund_OverrideForStore, storeScope, false);
-        await settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.AllowResendOrderConfirmation, model.AllowResendOrderConfirmation_OverrideForStore, storeScope, false);
-        await settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.AllowAddOrderNote, model.AllowAddOrderNote_OverrideForStore, storeScope, false);
-        await settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.ActionsNotifyCustomerOnCancel, model.ActionsNotifyCustomerOnCancel_OverrideForStore, storeScope, false);
-        await settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.ActionsPostInternalNote, model.ActionsPostInternalNote_OverrideForStore, storeScope, false);
-        await settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.CustomerSyncEnabled, model.CustomerSyncEnabled_OverrideForStore, storeScope, false);
-        await settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.SyncGuests, model.SyncGuests_OverrideForStore, storeScope, false);
-        await settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.SyncOnRegistration, model.SyncOnRegistration_OverrideForStore, storeScope, false);
-        await settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.SyncOnCustomerUpdate, model.SyncOnCustomerUpdate_OverrideForStore, storeScope, false);
-        await settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.SyncOnOrderEvents, model.SyncOnOrderEvents_OverrideForStore, storeScope, false);
-        await settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.SyncCustomerData, model.SyncCustomerData_OverrideForStore, storeScope, false);
-        await settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.ExternalIdPrefix, model.ExternalIdPrefix_OverrideForStore, storeScope, false);
-        await settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.SyncBatchSize, model.SyncBatchSize_OverrideForStore, storeScope, false);
-        await settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.MaxSyncAttempts, model.MaxSyncAttempts_OverrideForStore, storeScope, false);
-        await settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.ChatEnabled, model.ChatEnabled_OverrideForStore, storeScope, false);
-        await settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.ChatAppId, model.ChatAppId_OverrideForStore, storeScope, false);
-        await settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.ChatInstallSnippet, model.ChatInstallSnippet_OverrideForStore, storeScope, false);
-        await settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.ChatIdentifyCustomer, model.ChatIdentifyCustomer_OverrideForStore, storeScope, false);
-        await settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.ChatHiddenPages, model.ChatHiddenPages_OverrideForStore, storeScope, false);
-        await settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.ChatRequireCookieConsent, model.ChatRequireCookieConsent_OverrideForStore, storeScope, false);
-        await settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.OrderQuestionEnabled, model.OrderQuestionEnabled_OverrideForStore, storeScope, false);
-        await settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.OrderQuestionTags, model.OrderQuestionTags_OverrideForStore, storeScope, false);
-        await settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.OrderQuestionSubjectTemplate, model.OrderQuestionSubjectTemplate_OverrideForStore, storeScope, false);
-        await settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.OrderQuestionMinutesBetweenTickets, model.OrderQuestionMinutesBetweenTickets_OverrideForStore, storeScope, false);
-        await settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.LogMode, model.LogModeId_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.SidebarEnabled, model.SidebarEnabled_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.SidebarToken, model.SidebarToken_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.SidebarOrdersCount, model.SidebarOrdersCount_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.SidebarIncludeItems, model.SidebarIncludeItems_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.SidebarIncludeShipments, model.SidebarIncludeShipments_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.SidebarIncludeAddresses, model.SidebarIncludeAddresses_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.SidebarIncludeReturnRequests, model.SidebarIncludeReturnRequests_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.SidebarIncludeCustomerNotes, model.SidebarIncludeCustomerNotes_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.SidebarSearchAllStores, model.SidebarSearchAllStores_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.SidebarCacheSeconds, model.SidebarCacheSeconds_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.GorgiasIntegrationId, model.GorgiasIntegrationId_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.GorgiasWidgetId, model.GorgiasWidgetId_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.ActionsEnabled, model.ActionsEnabled_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.ActionsToken, model.ActionsToken_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.AllowCancelOrder, model.AllowCancelOrder_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.AllowRefund, model.AllowRefund_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.AllowPartialRefund, model.AllowPartialRefund_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.AllowOfflineRefund, model.AllowOfflineRefund_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.AllowResendOrderConfirmation, model.AllowResendOrderConfirmation_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.AllowAddOrderNote, model.AllowAddOrderNote_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.ActionsNotifyCustomerOnCancel, model.ActionsNotifyCustomerOnCancel_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.ActionsPostInternalNote, model.ActionsPostInternalNote_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.CustomerSyncEnabled, model.CustomerSyncEnabled_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.SyncGuests, model.SyncGuests_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.SyncOnRegistration, model.SyncOnRegistration_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.SyncOnCustomerUpdate, model.SyncOnCustomerUpdate_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.SyncOnOrderEvents, model.SyncOnOrderEvents_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.SyncCustomerData, model.SyncCustomerData_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.ExternalIdPrefix, model.ExternalIdPrefix_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.SyncBatchSize, model.SyncBatchSize_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.MaxSyncAttempts, model.MaxSyncAttempts_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.ChatEnabled, model.ChatEnabled_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.ChatAppId, model.ChatAppId_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.ChatInstallSnippet, model.ChatInstallSnippet_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.ChatIdentifyCustomer, model.ChatIdentifyCustomer_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.ChatHiddenPages, model.ChatHiddenPages_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.ChatRequireCookieConsent, model.ChatRequireCookieConsent_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.OrderQuestionEnabled, model.OrderQuestionEnabled_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.OrderQuestionTags, model.OrderQuestionTags_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.OrderQuestionSubjectTemplate, model.OrderQuestionSubjectTemplate_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.OrderQuestionMinutesBetweenTickets, model.OrderQuestionMinutesBetweenTickets_OverrideForStore, storeScope, false);
+        await _settingService.SaveSettingOverridablePerStoreAsync(settings, x => x.LogMode, model.LogModeId_OverrideForStore, storeScope, false);
 
-        await settingService.ClearCacheAsync();
-        await staticCacheManager.RemoveAsync(NopSettingsDefaults.SettingsAllAsDictionaryCacheKey);
-        await staticCacheManager.RemoveByPrefixAsync(NopSettingsDefaults.SettingsByStore);
+        await _settingService.ClearCacheAsync();
+        await _staticCacheManager.RemoveAsync(NopSettingsDefaults.SettingsAllAsDictionaryCacheKey);
+        await _staticCacheManager.RemoveByPrefixAsync(NopSettingsDefaults.SettingsByStore);
 
-        return credentialsChanged && gorgiasApiClient.HasApiCredentials(settings);
+        return credentialsChanged && _gorgiasService.HasApiCredentials(settings);
     }
 }

@@ -7,7 +7,7 @@ public partial class GorgiasSettingsController : BaseAdminController
 {
     private async Task TestConnectionAsync(int storeScope)
     {
-        var (account, error) = await _api.TestConnectionAsync(storeScope);
+        var (account, error) = await _gorgiasService.TestConnectionAsync(storeScope);
 
         if (account != null)
         {

@@ -75,7 +75,7 @@ public partial class GorgiasSettingsController : BaseAdminController
 
 	private IActionResult RedirectToConfigure()
 	{
-		return RedirectToAction("Configure", "Plugin", new { area = GorgiasDefaults.SystemName });
+		return RedirectToAction(nameof(Configure));
 	}
 
 	private static T ParseEnum<T>(int value, T defaultValue) where T : struct, Enum
@@ -98,8 +98,8 @@ public partial class GorgiasSettingsController : BaseAdminController
 	{
 		var storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
 
-		var model = await PrepareModelAsync(storeScope);
-		await ConfigureTrialEndExpiredMessageAsync();
+		var model = await PrepareConfigurationModelAsync(storeScope);
+		await CheckLicenceAsync();
 
 		return View(GorgiasDefaults.GetViewPath(GorgiasDefaults.ViewPaths.Configure), model);
 	}
@@ -115,14 +115,14 @@ public partial class GorgiasSettingsController : BaseAdminController
 
 		var storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
 
-		var newCredentials = await SaveModelSettingsAsync(model, storeScope);
+		var newCredentials = await SaveAsync(storeScope, model);
 
 		await _testDataPlugin.RefreshRegisterAsync();
 		_notificationService.SuccessNotification(await _localizationService.GetResourceAsync("EvmeVia.Gorgias.Settings.SavedSuccessfully"));
 
 		if (newCredentials)
 		{
-			await TryNotifyServiceEventAsync(storeScope);
+			await TestConnectionAsync(storeScope);
 		}
 
 		return RedirectToConfigure();
@@ -135,8 +135,8 @@ public partial class GorgiasSettingsController : BaseAdminController
 	{
 		var storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
 
-		await SaveModelSettingsAsync(model, storeScope);
-		await TryNotifyServiceEventAsync(storeScope);
+		await SaveAsync(storeScope, model);
+		await TestConnectionAsync(storeScope);
 
 		return RedirectToConfigure();
 	}
@@ -166,7 +166,7 @@ public partial class GorgiasSettingsController : BaseAdminController
 	public async Task<IActionResult> RegenerateSidebarToken()
 	{
 		var storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
-		await RegenerateTokenAndNotifyAsync(storeScope, actions: false);
+		await RegenerateTokenAsync(storeScope, actions: false);
 		return RedirectToConfigure();
 	}
 
@@ -176,7 +176,7 @@ public partial class GorgiasSettingsController : BaseAdminController
 	public async Task<IActionResult> RegenerateActionsToken()
 	{
 		var storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
-		await RegenerateTokenAndNotifyAsync(storeScope, actions: true);
+		await RegenerateTokenAsync(storeScope, actions: true);
 		return RedirectToConfigure();
 	}
 
@@ -187,7 +187,7 @@ public partial class GorgiasSettingsController : BaseAdminController
 	{
 		var storeScope = await _storeContext.GetActiveStoreScopeConfigurationAsync();
 
-		await SaveModelSettingsAsync(model, storeScope);
+		await SaveAsync(storeScope, model);
 
 		var (integrationId, widgetId, error) = await _gorgiasService.CreateInGorgiasAsync(storeScope);
 

@@ -9,9 +9,9 @@ namespace MelveVo.Plugin.Misc.Gorgias.Data
         public override void MapEntity(CreateTableExpressionBuilder table)
         {
             table
-                .WithColumn(nameof(GorgiasCustomerSync.ExternalId)).AsString(255).Nullable()
-                .WithColumn(nameof(GorgiasCustomerSync.ContactExternalId)).AsString(100).Nullable()
-                .WithColumn(nameof(GorgiasCustomerSync.LastResult)).AsString(64).Nullable();
+                .WithColumn(nameof(GorgiasCustomerSync.Email)).AsString(GorgiasDefaults.MaxEmailLength).Nullable()
+                .WithColumn(nameof(GorgiasCustomerSync.ExternalId)).AsString(GorgiasDefaults.MaxExternalIdLength).Nullable()
+                .WithColumn(nameof(GorgiasCustomerSync.PayloadHash)).AsString(GorgiasDefaults.HashLength).Nullable();
         }
     }
 }

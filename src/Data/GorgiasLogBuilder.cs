@@ -9,7 +9,7 @@ namespace MelveVo.Plugin.Misc.Gorgias.Data
         public override void MapEntity(CreateTableExpressionBuilder table)
         {
             table
-                .WithColumn(nameof(GorgiasLog.Publisher)).AsString(255).Nullable();
+                .WithColumn(nameof(GorgiasLog.AgentEmail)).AsString(GorgiasDefaults.MaxEmailLength).Nullable();
         }
     }
 }

@@ -32,7 +32,7 @@ namespace MelveVo.Plugin.Misc.Gorgias.Data
                 Create.Index(_customerSyncCustomerIdIndex).OnTable(CustomerSyncTable).OnColumn(nameof(GorgiasCustomerSync.CustomerId)).Ascending().WithOptions().Unique().WithOptions().NonClustered();
 
             if (!Schema.Table(CustomerSyncTable).Index(_customerSyncStoreStatusIndex).Exists())
-                Create.Index(_customerSyncStoreStatusIndex).OnTable(CustomerSyncTable).OnColumn(nameof(GorgiasCustomerSync.StoreId)).Ascending().OnColumn(nameof(GorgiasCustomerSync.SyncStatusId)).Ascending().WithOptions().NonClustered();
+                Create.Index(_customerSyncStoreStatusIndex).OnTable(CustomerSyncTable).OnColumn(nameof(GorgiasCustomerSync.StoreId)).Ascending().OnColumn(nameof(GorgiasCustomerSync.StatusId)).Ascending().WithOptions().NonClustered();
 
             if (!Schema.Table(CustomerSyncTable).Index(_customerSyncEmailIndex).Exists())
                 Create.Index(_customerSyncEmailIndex).OnTable(CustomerSyncTable).OnColumn(nameof(GorgiasCustomerSync.Email)).Ascending().WithOptions().NonClustered();

@@ -12,5 +12,7 @@ public enum GorgiasLogType
 
     Ticket = 50,
 
-    Setup = 60
+    Setup = 60,
+
+    Other = 70
 }

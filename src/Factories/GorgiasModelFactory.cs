@@ -69,8 +69,8 @@ public class GorgiasModelFactory(IDateTimeHelper dateTimeHelper,
             return string.Empty;
 
         return
-            $"<script id=\"{GorgiasDefaults.ChatScriptId}\" src=\"" +
-            $"{WebUtility.HtmlEncode(string.Format(GorgiasDefaults.ChatLoaderUrlTemplate, appId))}" +
+            $"<script id=\"{GorgiasDefaults.ChatScriptElementId}\" src=\"" +
+            $"{WebUtility.HtmlEncode(string.Format(GorgiasDefaults.ChatBundleLoaderUrlFormat, appId))}" +
             "\"></script>";
     }
 

@@ -24,7 +24,7 @@ public class ZENDATRALogger
     {
         if (_logFileFullPath is null)
         {
-			string logFileName = PluginLog.SystemName.Replace("Misc.", "");
+			string logFileName = GorgiasDefaults.SystemName.Replace("Misc.", "");
 
 			if (logFileName.Length == 0)
 			{

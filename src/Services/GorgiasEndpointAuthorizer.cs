@@ -58,7 +58,7 @@ namespace MelveVo.Plugin.Misc.Gorgias.Services
         /// </summary>
         protected static string? GetRequestToken(HttpRequest request)
         {
-            var headerToken = request.Headers[GorgiasDefaults.TokenHeader].ToString();
+            var headerToken = request.Headers[GorgiasDefaults.TokenHeaderName].ToString();
             if (!string.IsNullOrWhiteSpace(headerToken))
                 return headerToken.Trim();
 

@@ -362,7 +362,7 @@ public class GorgiasHttpClient
                 result.Body = content;
                 result.IsSuccess = response.IsSuccessStatusCode;
 
-                if (response.Headers.TryGetValues(GorgiasDefaults.CallHeader, out var calls))
+                if (response.Headers.TryGetValues(GorgiasDefaults.CallLimitHeaderName, out var calls))
                     result.CallLimit = calls.FirstOrDefault();
 
                 if (result.IsSuccess)

@@ -307,7 +307,7 @@ public class GorgiasOrderActionService : IGorgiasOrderActionService
         await _gorgiasService.AddOrderNoteAsync(order.Id, $"{actionName} by {agent}{ticketText}: {message}", false);
 
         await _gorgiasLogService.LogAsync(settings, store.Id,
-            GorgiasLogType.OrderAction, success ? GorgiasLogLevel.Information : GorgiasLogLevel.Warning,
+            GorgiasLogType.OrderAction, success ? GorgiasLogLevel.Success : GorgiasLogLevel.Warning,
             $"{actionName} by {agent}{ticketText}: {message}",
             requestDetails + (string.IsNullOrEmpty(error) ? string.Empty : Environment.NewLine + error),
             order.CustomerId, order.Id, agent);

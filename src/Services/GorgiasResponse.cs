@@ -27,6 +27,7 @@ namespace MelveVo.Plugin.Misc.Gorgias.Services
         public bool IsRateLimited { get; set; }
         public DateTime? RetryAtUtc { get; set; }
         public string CallLimit { get; set; }
+        public bool IsClientError => StatusCode >= 400 && StatusCode < 500;
         public bool IsConnectionProblem =>
             IsAuthorizationError ||
             IsRateLimited;

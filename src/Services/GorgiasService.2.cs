@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using MelveVo.Plugin.Misc.Gorgias.Api;
 using MelveVo.Plugin.Misc.Gorgias.Domain;
 using MelveVo.Plugin.Misc.Gorgias.Models;
-using MelveVo.Plugin.Misc.Gorgias.Services.Api;
 using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json;
 using Nop.Core;
@@ -48,7 +47,7 @@ namespace MelveVo.Plugin.Misc.Gorgias.Services
 			if (!isRegistered && !settings.SyncGuests)
 				return await SkipSyncAsync(record, settings, "Plugins.MelveVo.Gorgias.Logs.Skip.Guest");
 
-			(var request, var data) = await BuildPayloadAsync(customer, isRegistered, settings, store);
+			(var request, var data) = await SyncCustomerAsync(customer, settings, store, isRegistered);
 			var payloadHash = GorgiasHttpClient.GetHash(JsonConvert.SerializeObject(new
 			{
 				request,
@@ -61,7 +60,7 @@ namespace MelveVo.Plugin.Misc.Gorgias.Services
 				record.Attempts = 0;
 				record.LastError = null;
 				record.NextAttemptOnUtc = null;
-				await _syncService.UpdateAsync(record);
+				await _customerSyncService.UpdateAsync(record);
 
 				return new GorgiasSyncResult
 				{
@@ -101,7 +100,7 @@ namespace MelveVo.Plugin.Misc.Gorgias.Services
 				}
 				else
 				{
-					return await FailSyncAsync(record, settings, "Plugins.MelveVo.Gorgias.Logs.Fail.FetchCustomer", details.ToString(), response.IsClientError);
+					return await FailSyncAsync(record, settings, "Plugins.MelveVo.Gorgias.Logs.Fail.FetchCustomer", details.ToString(), response);
 				}
 			}
 
@@ -109,7 +108,7 @@ namespace MelveVo.Plugin.Misc.Gorgias.Services
 			{
 				var response = await _gorgiasHttpClient.FindCustomersByEmailAsync(connection, request.Email);
 				if (!response.IsSuccess)
-					return await FailSyncAsync(record, settings, "Plugins.MelveVo.Gorgias.Logs.Fail.FindCustomer", response.Details, response.IsClientError);
+					return await FailSyncAsync(record, settings, "Plugins.MelveVo.Gorgias.Logs.Fail.FindCustomer", response.FormatDetails(), response);
 
 				gorgiasCustomer = response.Data.FirstOrDefault(current => string.Equals(current.ExternalId, request.ExternalId, StringComparison.InvariantCultureIgnoreCase))
 					?? response.Data.FirstOrDefault(current => string.Equals(current.Email?.Trim(), request.Email?.Trim(), StringComparison.InvariantCultureIgnoreCase));
@@ -122,7 +121,7 @@ namespace MelveVo.Plugin.Misc.Gorgias.Services
 				{
 					details.AppendLine(response.FormatDetails()).AppendLine();
 
-					request.Channels = request.Channels.Where(channel => channel.Type == GorgiasCustomerService.CHANNEL_EMAIL).ToList();
+					request.Channels = request.Channels.Where(channel => channel.Type == "email").ToList();
 					response = await _gorgiasHttpClient.CreateCustomerAsync(connection, request);
 				}
 				details.AppendLine(response.FormatDetails()).AppendLine();
@@ -137,7 +136,7 @@ namespace MelveVo.Plugin.Misc.Gorgias.Services
 				{
 					var findResponse = await _gorgiasHttpClient.FindCustomersByEmailAsync(connection, request.Email);
 					if (!findResponse.IsSuccess)
-						return await FailSyncAsync(record, settings, "Plugins.MelveVo.Gorgias.Logs.Fail.FindCustomer", findResponse.Details, findResponse.IsClientError);
+						return await FailSyncAsync(record, settings, "Plugins.MelveVo.Gorgias.Logs.Fail.FindCustomer", findResponse.FormatDetails(), findResponse);
 
 					gorgiasCustomer = findResponse.Data.FirstOrDefault(current => string.Equals(current.ExternalId, request.ExternalId, StringComparison.InvariantCultureIgnoreCase))
 						?? findResponse.Data.FirstOrDefault(current => string.Equals(current.Email?.Trim(), request.Email?.Trim(), StringComparison.InvariantCultureIgnoreCase));
@@ -147,7 +146,7 @@ namespace MelveVo.Plugin.Misc.Gorgias.Services
 				}
 				else
 				{
-					return await FailSyncAsync(record, settings, "Plugins.MelveVo.Gorgias.Logs.Fail.CreateCustomer", details.ToString(), response.IsClientError);
+					return await FailSyncAsync(record, settings, "Plugins.MelveVo.Gorgias.Logs.Fail.CreateCustomer", details.ToString(), response);
 				}
 			}
 
@@ -159,7 +158,7 @@ namespace MelveVo.Plugin.Misc.Gorgias.Services
 				&& gorgiasCustomer.ExternalId.StartsWith(prefix, StringComparison.InvariantCultureIgnoreCase);
 
 			if (sharedEmailCustomer)
-				await _logService.LogAsync(settings, record.StoreId, GorgiasLogType.Sync, GorgiasLogLevel.Warning,
+				await _logService.LogAsync(settings, record.StoreId, GorgiasLogType.CustomerSync, GorgiasLogLevel.Warning,
 					$"Customer {customer.Id} is mapped to an existing Gorgias customer {gorgiasCustomer.Id} with external ID {gorgiasCustomer.ExternalId} because the email is shared with another customer."
 					+ $" This can happen when multiple stores are integrated with the same Gorgias account and shared email addresses are enabled.", customerId: customer.Id);
 			
@@ -174,7 +173,7 @@ namespace MelveVo.Plugin.Misc.Gorgias.Services
 					}
 					else
 					{
-						return await FailSyncAsync(record, settings, "Plugins.MelveVo.Gorgias.Logs.Fail.FetchCustomer", response.Details, response.IsClientError);
+						return await FailSyncAsync(record, settings, "Plugins.MelveVo.Gorgias.Logs.Fail.FetchCustomer", response.FormatDetails(), response);
 					}
 				}
 
@@ -225,7 +224,7 @@ namespace MelveVo.Plugin.Misc.Gorgias.Services
 					{
 						Type = channel.Type,
 						Address = channel.Address,
-						Preferred = channel.Type == GorgiasCustomerService.CHANNEL_EMAIL && !existingChannels.Any(existing => existing.Preferred == true)
+						Preferred = channel.Type == "email" && !existingChannels.Any(existing => existing.Preferred == true)
 					})).ToList();
 				}
 
@@ -260,7 +259,7 @@ namespace MelveVo.Plugin.Misc.Gorgias.Services
 							{
 								record.GorgiasCustomerId = null;
 							}
-							return await FailSyncAsync(record, settings, "Plugins.MelveVo.Gorgias.Logs.Fail.UpdateCustomer", details.ToString(), response.IsClientError);
+							return await FailSyncAsync(record, settings, "Plugins.MelveVo.Gorgias.Logs.Fail.UpdateCustomer", details.ToString(), response);
 						}
 					}
 				}
@@ -294,7 +293,7 @@ namespace MelveVo.Plugin.Misc.Gorgias.Services
 					{
 						record.GorgiasCustomerId = null;
 					}
-					return await FailSyncAsync(record, settings, "Plugins.MelveVo.Gorgias.Logs.Fail.UpdateCustomerData", details.ToString(), response.IsClientError);
+					return await FailSyncAsync(record, settings, "Plugins.MelveVo.Gorgias.Logs.Fail.UpdateCustomerData", details.ToString(), response);
 				}
 			}
 			
@@ -308,9 +307,9 @@ namespace MelveVo.Plugin.Misc.Gorgias.Services
 			record.Attempts = 0;
 			record.LastError = null;
 			record.NextAttemptOnUtc = null;
-			await _syncService.UpdateAsync(record);
+			await _customerSyncService.UpdateAsync(record);
 
-			await _logService.LogAsync(settings, record.StoreId, GorgiasLogType.Sync, GorgiasLogLevel.Success,
+			await _logService.LogAsync(settings, record.StoreId, GorgiasLogType.CustomerSync, GorgiasLogLevel.Success,
 				$"Customer {customer.Id} synced to Gorgias {(created ? "created" : "updated")} as {gorgiasCustomer.Id}" + (data != null ? ". Data version sent." : string.Empty), details.ToString(), customerId: customer.Id);
 			return new GorgiasSyncResult
 			{

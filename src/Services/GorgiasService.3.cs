@@ -36,7 +36,7 @@ namespace MelveVo.Plugin.Misc.Gorgias.Services
 
         protected virtual async Task SyncCustomersPerStoreAsync(Store store, GorgiasRunResult runResult, bool waitForRun)
         {
-            var settings = await t.LoadSettingAsync<GorgiasSettings>(store.Id);
+            var settings = await _settingService.LoadSettingAsync<GorgiasSettings>(store.Id);
             if (!settings.Enabled || !settings.CustomerSyncEnabled || !HasApiCredentials(settings))
             {
                 return;
@@ -53,7 +53,7 @@ namespace MelveVo.Plugin.Misc.Gorgias.Services
             {
                 var connection = CreateConnection(settings, store.Id);
                 var batchSize = Math.Clamp(settings.SyncBatchSize, 1, 500);
-                var records = await k.GetDueAsync(store.Id, DateTime.UtcNow, batchSize);
+                var records = await _customerSyncService.GetDueAsync(store.Id, DateTime.UtcNow, batchSize);
                 foreach (var record in records)
                 {
                     runResult.Processed++;
@@ -61,7 +61,7 @@ namespace MelveVo.Plugin.Misc.Gorgias.Services
                     GorgiasSyncResult result;
                     try
                     {
-                        result = await SyncRecordAsync(record, settings, store, connection, isManualRun: false);
+                        result = await SyncRecordAsync(record, settings, store, connection, force: false);
                     }
                     catch (Exception exception)
                     {
@@ -104,12 +104,12 @@ namespace MelveVo.Plugin.Misc.Gorgias.Services
             var licenseError = await CheckLicenseAsync();
             if (!string.IsNullOrEmpty(licenseError))
             {
-                await o.WarningAsync(licenseError);
+                await _logger.WarningAsync(licenseError);
                 runResult.Errors.Add(licenseError);
                 return runResult;
             }
 
-            var stores = await v.GetAllStoresAsync();
+            var stores = await _storeService.GetAllStoresAsync();
             foreach (var store in stores)
             {
                 if (storeId.HasValue && store.Id != storeId.Value)
@@ -124,9 +124,9 @@ namespace MelveVo.Plugin.Misc.Gorgias.Services
                 catch (Exception exception)
                 {
                     runResult.Errors.Add($"{store.Name}: {exception.Message}");
-                    await o.ErrorAsync($"Error while synchronizing Gorgias customers for store {store.Id} ({store.Name}).", exception);
-                    var settings = await t.LoadSettingAsync<GorgiasSettings>(store.Id);
-                    await l.LogAsync(settings, store.Id, GorgiasLogType.CustomerSync, GorgiasLogLevel.Error, "Error while synchronizing Gorgias customers for store " + store.Name + "." + exception.Message, exception.ToString());
+                    await _logger.ErrorAsync($"Error while synchronizing Gorgias customers for store {store.Id} ({store.Name}).", exception);
+                    var settings = await _settingService.LoadSettingAsync<GorgiasSettings>(store.Id);
+                    await _logService.LogAsync(settings, store.Id, GorgiasLogType.CustomerSync, GorgiasLogLevel.Error, "Error while synchronizing Gorgias customers for store " + store.Name + "." + exception.Message, exception.ToString());
                 }
             }
 
@@ -139,20 +139,20 @@ namespace MelveVo.Plugin.Misc.Gorgias.Services
             var skipped = 0;
             foreach (var id in recordIds?.Where(id => id > 0).Distinct() ?? [])
             {
-                var record = await k.GetByIdAsync(id);
+                var record = await _customerSyncService.GetByIdAsync(id);
                 if (record is null)
                 {
                     continue;
                 }
 
-                var customer = await h.GetCustomerByIdAsync(record.CustomerId);
+                var customer = await _customerService.GetCustomerByIdAsync(record.CustomerId);
                 if (customer is null || customer.Deleted || string.IsNullOrWhiteSpace(customer.Email))
                 {
                     skipped++;
                     continue;
                 }
 
-                await k.QueueCustomerAsync(customer, record.StoreId, GorgiasSyncSource.Admin);
+                await _customerSyncService.QueueCustomerAsync(customer, record.StoreId, GorgiasSyncSource.Admin);
                 queued++;
             }
 
@@ -168,8 +168,8 @@ namespace MelveVo.Plugin.Misc.Gorgias.Services
 
             try
             {
-                var storeId = await k.GetCustomerStoreIdAsync(customer);
-                var settings = await t.LoadSettingAsync<GorgiasSettings>(storeId);
+                var storeId = await _customerSyncService.GetCustomerStoreIdAsync(customer);
+                var settings = await _settingService.LoadSettingAsync<GorgiasSettings>(storeId);
                 if (!settings.Enabled || !settings.CustomerSyncEnabled || !HasApiCredentials(settings))
                 {
                     return;
@@ -186,27 +186,27 @@ namespace MelveVo.Plugin.Misc.Gorgias.Services
                 }
 
                 var fingerprint = GetCustomerFingerprint(customer);
-                var fingerprintKey = u.PrepareKeyForDefaultCache(GorgiasCacheKeys.CustomerFingerprintCacheKey, customer.Id);
+                var fingerprintKey = _staticCacheManager.PrepareKeyForDefaultCache(GorgiasCacheKeys.CustomerFingerprintCacheKey, customer.Id);
                 if (source == GorgiasSyncSource.CustomerUpdated
-                    && string.Equals(await u.GetAsync<string>(fingerprintKey, (string)null), fingerprint, StringComparison.Ordinal))
+                    && string.Equals(await _staticCacheManager.GetAsync<string>(fingerprintKey, (string)null), fingerprint, StringComparison.Ordinal))
                 {
                     return;
                 }
 
-                if (!settings.SyncGuests && !await h.IsRegisteredAsync(customer, onlyActiveCustomerRoles: true))
+                if (!settings.SyncGuests && !await _customerService.IsRegisteredAsync(customer, onlyActiveCustomerRoles: true))
                 {
                     return;
                 }
 
-                await u.SetAsync(fingerprintKey, fingerprint);
+                await _staticCacheManager.SetAsync(fingerprintKey, fingerprint);
 
-                var existingRecord = await k.GetByCustomerIdAsync(customer.Id);
+                var existingRecord = await _customerSyncService.GetByCustomerIdAsync(customer.Id);
                 if (existingRecord?.Status == GorgiasSyncStatus.Queued)
                 {
                     return;
                 }
 
-                await k.QueueCustomerAsync(customer, (existingRecord?.StoreId > 0 ? existingRecord.StoreId : storeId), source);
+                await _customerSyncService.QueueCustomerAsync(customer, (existingRecord?.StoreId > 0 ? existingRecord.StoreId : storeId), source);
             }
             catch (Exception exception)
             {
@@ -223,30 +223,30 @@ namespace MelveVo.Plugin.Misc.Gorgias.Services
 
             try
             {
-                var settings = await t.LoadSettingAsync<GorgiasSettings>(order.StoreId);
+                var settings = await _settingService.LoadSettingAsync<GorgiasSettings>(order.StoreId);
                 if (!settings.Enabled || !settings.CustomerSyncEnabled || !settings.SyncOnOrderEvents || !HasApiCredentials(settings))
                 {
                     return;
                 }
 
-                var customer = await h.GetCustomerByIdAsync(order.CustomerId);
+                var customer = await _customerService.GetCustomerByIdAsync(order.CustomerId);
                 if (customer is null || customer.Deleted || customer.IsSystemAccount || string.IsNullOrWhiteSpace(customer.Email))
                 {
                     return;
                 }
 
-                if (!settings.SyncGuests && !await h.IsRegisteredAsync(customer, onlyActiveCustomerRoles: true))
+                if (!settings.SyncGuests && !await _customerService.IsRegisteredAsync(customer, onlyActiveCustomerRoles: true))
                 {
                     return;
                 }
 
-                var existingRecord = await k.GetByCustomerIdAsync(customer.Id);
+                var existingRecord = await _customerSyncService.GetByCustomerIdAsync(customer.Id);
                 if (existingRecord?.Status == GorgiasSyncStatus.Queued)
                 {
                     return;
                 }
 
-                await k.QueueCustomerAsync(customer, order.StoreId, GorgiasSyncSource.OrderEvent);
+                await _customerSyncService.QueueCustomerAsync(customer, order.StoreId, GorgiasSyncSource.OrderEvent);
             }
             catch (Exception exception)
             {
@@ -258,19 +258,19 @@ namespace MelveVo.Plugin.Misc.Gorgias.Services
         {
             try
             {
-                var record = await k.GetByCustomerIdAsync(customerId);
+                var record = await _customerSyncService.GetByCustomerIdAsync(customerId);
                 if (record is null)
                 {
                     return;
                 }
 
-                var settings = await t.LoadSettingAsync<GorgiasSettings>(record.StoreId);
+                var settings = await _settingService.LoadSettingAsync<GorgiasSettings>(record.StoreId);
                 var gorgiasCustomerId = record.GorgiasCustomerId;
-                await k.DeleteAsync(record);
+                await _customerSyncService.DeleteAsync(record);
                 if (gorgiasCustomerId.HasValue)
                 {
                     var customerUrl = GorgiasDefaults.GetCustomerUrl(settings.Subdomain, gorgiasCustomerId);
-                    await l.LogAsync(settings, record.StoreId, GorgiasLogType.CustomerSync, GorgiasLogLevel.Information, $"Permanently deleted the local sync record of nopCommerce customer {customerId} after permanently deleting the customer in nopCommerce. The Gorgias customer was not deleted (Gorgias ID {gorgiasCustomerId}).{(string.IsNullOrEmpty(customerUrl) ? string.Empty : $" {customerUrl}")}", customerId: customerId);
+                    await _logService.LogAsync(settings, record.StoreId, GorgiasLogType.CustomerSync, GorgiasLogLevel.Success, $"Permanently deleted the local sync record of nopCommerce customer {customerId} after permanently deleting the customer in nopCommerce. The Gorgias customer was not deleted (Gorgias ID {gorgiasCustomerId}).{(string.IsNullOrEmpty(customerUrl) ? string.Empty : $" {customerUrl}")}", customerId: customerId);
                 }
             }
             catch (Exception exception)
@@ -288,7 +288,7 @@ namespace MelveVo.Plugin.Misc.Gorgias.Services
 
             try
             {
-                var record = await k.GetByCustomerIdAsync(customer.Id);
+                var record = await _customerSyncService.GetByCustomerIdAsync(customer.Id);
                 if (record is null || record.Status == GorgiasSyncStatus.Skipped)
                 {
                     return;
@@ -297,7 +297,7 @@ namespace MelveVo.Plugin.Misc.Gorgias.Services
                 record.Status = GorgiasSyncStatus.Skipped;
                 record.LastError = "The nopCommerce customer was permanently deleted.";
                 record.NextAttemptOnUtc = null;
-                await k.UpdateAsync(record);
+                await _customerSyncService.UpdateAsync(record);
             }
             catch (Exception exception)
             {

@@ -164,7 +164,7 @@ namespace MelveVo.Plugin.Misc.Gorgias.Services
             if (!response.IsSuccess || !(response.Data?.Id > 0))
             {
                 var error = response.IsSuccess ? "Gorgias did not return a ticket identifier." : response.Error;
-                await _gorgiasLogService.LogAsync(
+                await _logService.LogAsync(
                     settings,
                     order.StoreId,
                     GorgiasLogType.Ticket,
@@ -179,11 +179,11 @@ namespace MelveVo.Plugin.Misc.Gorgias.Services
 
             await _staticCacheManager.SetAsync(throttleKey, response.Data.Id.ToString());
             await AddOrderNoteAsync(order.Id, $"Gorgias ticket #{response.Data.Id} has been submitted for this order question.", false);
-            await _gorgiasLogService.LogAsync(
+            await _logService.LogAsync(
                 settings,
                 order.StoreId,
                 GorgiasLogType.Ticket,
-                GorgiasLogLevel.Information,
+                GorgiasLogLevel.Success,
                 $"Gorgias ticket #{response.Data.Id} has been submitted for order #{order.CustomOrderNumber}",
                 response.FormatDetails(),
                 customer.Id,
@@ -209,7 +209,7 @@ namespace MelveVo.Plugin.Misc.Gorgias.Services
             if (response.IsSuccess)
                 return null;
 
-            await _gorgiasLogService.LogAsync(
+            await _logService.LogAsync(
                 settings,
                 storeId,
                 GorgiasLogType.Ticket,

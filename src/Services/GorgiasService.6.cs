@@ -24,7 +24,7 @@ namespace MelveVo.Plugin.Misc.Gorgias.Services;
 
 public partial class GorgiasService : IGorgiasService
 {
-    public async Task<(long IntegrationId, long WidgetId, string Error)> CreateIntegrationAndWidgetAsync(int storeScope = 0)
+    public async Task<(long IntegrationId, long WidgetId, string Error)> CreateInGorgiasAsync(int storeScope = 0)
     {
         var settings = await _settingService.LoadSettingAsync<GorgiasSettings>(storeScope);
         if (!HasApiCredentials(settings))
@@ -64,7 +64,7 @@ public partial class GorgiasService : IGorgiasService
             Description = "Nopcommerce Integration created by Gorgias plugin for Nopcommerce. Do not remove, renamed, edit, or change settings.",
             Http = new GorgiasHttpIntegration
             {
-                Url = $"{GetEndpointUrl(store, GorgiasDefaults.SidebarRoute)}",
+                Url = $"{GetEndpointUrl(store, GorgiasDefaults.SidebarPath)}",
                 Method = Method,
                 Headers = new Dictionary<string, string>
                     {
@@ -81,7 +81,7 @@ public partial class GorgiasService : IGorgiasService
             }
         };
 
-        var integrationResponse = await _apiService.CreateHttpIntegrationAsync(connection, integrationRequest, new[] { settings.SidebarToken });
+        var integrationResponse = await _gorgiasHttpClient.CreateHttpIntegrationAsync(connection, integrationRequest, new[] { settings.SidebarToken });
         logDetails.AppendLine(integrationResponse.FormatDetails()).AppendLine();
 
         if (!integrationResponse.IsSuccess || !(integrationResponse.Data?.Id > 0))
@@ -102,7 +102,7 @@ public partial class GorgiasService : IGorgiasService
             Template = BuildWidgetTemplate(GetStoreUrl(store) + GorgiasDefaults.StorefrontWidgetApiRoute)
         };
 
-        var widgetResponse = await _apiService.CreateWidgetAsync(connection, widgetRequest);
+        var widgetResponse = await _gorgiasHttpClient.CreateWidgetAsync(connection, widgetRequest);
         logDetails.AppendLine(widgetResponse.FormatDetails());
 
         if (!widgetResponse.IsSuccess || !(widgetResponse.Data?.Id > 0))
@@ -118,7 +118,7 @@ public partial class GorgiasService : IGorgiasService
         await _settingService.SaveSettingAsync(settings, x => x.GorgiasWidgetId, storeScope, false);
         await _settingService.ClearCacheAsync();
 
-        await _logService.LogAsync(settings, storeScope, GorgiasLogType.Setup, GorgiasLogLevel.Information,
+        await _logService.LogAsync(settings, storeScope, GorgiasLogType.Setup, GorgiasLogLevel.Success,
             $"Created HTTP integration and widget for store {store.Name}. Integration: {integrationId}, widget: {settings.GorgiasWidgetId}", logDetails.ToString());
 
         return (integrationId, settings.GorgiasWidgetId, null);

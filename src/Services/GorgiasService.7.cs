@@ -9,7 +9,7 @@ namespace MelveVo.Plugin.Misc.Gorgias.Services;
 
 public partial class GorgiasService : IGorgiasService
 {
-    public async Task<(bool Success, string Error)> TestAndSaveConnectionAsync(int storeScope)
+    public async Task<(bool Success, string Error)> DisconnectAsync(int storeScope)
     {
         var settings = await _settingService.LoadSettingAsync<GorgiasSettings>(storeScope);
         var apiKey = await GetSettingStoreAsync(settings, x => x.ApiKey, storeScope);

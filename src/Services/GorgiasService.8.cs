@@ -11,16 +11,16 @@ public partial class GorgiasService
     /// <summary>
     /// Queues the customer and syncs it to Gorgias right away, forcing a product history resync
     /// </summary>
-    public virtual async Task<(GorgiasCustomerSync record, GorgiasSyncResult result)> SyncCustomerAsync(int customerId)
+    public virtual async Task<(GorgiasCustomerSync record, GorgiasSyncResult result)> SyncCustomerManuallyAsync(int customerId)
     {
         var customer = await _customerService.GetCustomerByIdAsync(customerId);
         if (customer == null || customer.Deleted)
             return (null, new GorgiasSyncResult { Error = $"Customer #{customerId} not found or deleted" });
 
-        var existingRecord = await _gorgiasRecordRepository.GetByCustomerIdAsync(customerId);
+        var existingRecord = await _customerSyncService.GetByCustomerIdAsync(customerId);
         var storeId = existingRecord?.StoreId > 0
             ? existingRecord.StoreId
-            : await _gorgiasRecordRepository.GetCustomerStoreIdAsync(customer);
+            : await _customerSyncService.GetCustomerStoreIdAsync(customer);
 
         var store = await _storeService.GetStoreByIdAsync(storeId);
         if (store == null)
@@ -40,8 +40,8 @@ public partial class GorgiasService
 
         try
         {
-            var savedRecord = await _gorgiasRecordRepository.QueueCustomerAsync(customer, storeId, GorgiasSyncSource.Admin);
-            var result = await SyncRecordAsync(savedRecord, settings, store, CreateConnection(settings, storeId), forceProductResync: true);
+            var savedRecord = await _customerSyncService.QueueCustomerAsync(customer, storeId, GorgiasSyncSource.Admin);
+            var result = await SyncRecordAsync(savedRecord, settings, store, CreateConnection(settings, storeId), force: true);
 
             return (savedRecord, result);
         }

@@ -17,7 +17,7 @@ public partial class GorgiasService : IGorgiasService
         var result = await _gorgiasHttpClient.GetAccountAsync(CreateConnection(settings, storeScope));
         if (!result.IsSuccess)
         {
-            await _gorgiasLogService.LogAsync(settings, storeScope, GorgiasLogType.Connection, GorgiasLogLevel.Error, $"Gorgias connection test failed: {result.Error}", result.FormatDetails());
+            await _logService.LogAsync(settings, storeScope, GorgiasLogType.Connection, GorgiasLogLevel.Error, $"Gorgias connection test failed: {result.Error}", result.FormatDetails());
             return (null, result.Error);
         }
 
@@ -39,7 +39,7 @@ public partial class GorgiasService : IGorgiasService
         await _settingService.SaveSettingAsync(settings, x => x.ConnectionTestedOnUtc, currentStoreId, false);
         await _settingService.ClearCacheAsync();
 
-        await _gorgiasLogService.LogAsync(settings, storeScope, GorgiasLogType.Connection, GorgiasLogLevel.Information, $"Gorgias connection test succeeded for {account.Name} ({account.Domain}).", result.FormatDetails());
+        await _logService.LogAsync(settings, storeScope, GorgiasLogType.Connection, GorgiasLogLevel.Success, $"Gorgias connection test succeeded for {account.Name} ({account.Domain}).", result.FormatDetails());
 
         return (account, null);
     }

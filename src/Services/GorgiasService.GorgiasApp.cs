@@ -137,10 +137,10 @@ public partial class GorgiasService
         Order order, Customer customer, Store store)
     {
         var template = string.IsNullOrWhiteSpace(settings.OrderQuestionSubjectTemplate)
-            ? GorgiasDefaults.OrderQuestionSubjectDefaultTemplate
+            ? GorgiasDefaults.DefaultOrderQuestionSubjectTemplate
             : settings.OrderQuestionSubjectTemplate;
 
-        var fullCustomerName = customer is not null ? await h.GetCustomerFullNameAsync(customer) : string.Empty;
+        var fullCustomerName = customer is not null ? await _customerService.GetCustomerFullNameAsync(customer) : string.Empty;
 
         return CommonHelper.EnsureMaximumLength(
             template

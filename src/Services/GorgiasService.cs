@@ -32,6 +32,7 @@ namespace MelveVo.Plugin.Misc.Gorgias.Services;
 /// Creates the service with the plugin's Nop services and settings.
 /// </remarks>
 public partial class GorgiasService(CurrencySettings currencySettings,
+    CustomerSettings customerSettings,
     DateTimeSettings dateTimeSettings,
     EmailAccountSettings emailAccountSettings,
     ZENDATRALogger zendatraLogger,
@@ -59,6 +60,7 @@ public partial class GorgiasService(CurrencySettings currencySettings,
 
     private bool? debugEnabled;
     private readonly CurrencySettings _currencySettings = currencySettings;
+    private readonly CustomerSettings _customerSettings = customerSettings;
     private readonly DateTimeSettings _dateTimeSettings = dateTimeSettings;
     private readonly EmailAccountSettings _emailAccountSettings = emailAccountSettings;
     private readonly ZENDATRALogger _zendatraLogger = zendatraLogger;
@@ -160,72 +162,6 @@ public partial class GorgiasService(CurrencySettings currencySettings,
                 Username = settings.ApiUsername?.Trim(),
                 ApiKey = settings.ApiKey?.Trim()
             };
-        }
-
-        /// <inheritdoc />
-        public virtual async Task<(GorgiasAccount Account, string Error)> TestConnectionAsync(int storeScope)
-        {
-            var settings = await _settingService.LoadSettingAsync<GorgiasSettings>(storeScope);
-
-            if (!HasApiCredentials(settings))
-                return (null, await _localizationService.GetResourceAsync("Plugins.Misc.Gorgias.Connection.MissingCredentials"));
-
-            try
-            {
-                var connection = CreateConnection(settings, storeScope);
-                var account = await _gorgiasHttpClient.GetAccountAsync(connection);
-                var verification = await _gorgiasHttpClient.VerifyMinimumScopesAsync(connection);
-
-                settings.ApiUsername = connection.Username;
-                settings.ApiKey = connection.ApiKey;
-                settings.WebhookSigningSecret = connection.WebhookSigningSecret;
-
-                await _settingService.SaveSettingAsync(settings, storeScope);
-                await _logService.AddVerificationLogsAsync(storeScope, verification);
-
-                return (account, null);
-            }
-            catch (Exception exception)
-            {
-                await LogMessageAsync($"Gorgias connection test failed: {exception.Message}");
-
-                return (null, exception.Message);
-            }
-        }
-
-        /// <inheritdoc />
-        public virtual async Task<(bool Success, string Error)> DisconnectAsync(int storeScope)
-        {
-            try
-            {
-                var settings = await _settingService.LoadSettingAsync<GorgiasSettings>(storeScope);
-
-                await _gorgiasHttpClient.DeleteWebhooksAsync(CreateConnection(settings, storeScope));
-
-                settings.ApiUsername = null;
-                settings.ApiKey = null;
-                settings.WebhookSigningSecret = null;
-                settings.WebhookAuthenticationVerifiedOnUtc = null;
-
-                await _settingService.SaveSettingAsync(settings, storeScope);
-                await _logService.AddLogAsync(new GorgiasSyncLog
-                {
-                    StoreId = storeScope,
-                    LogType = GorgiasLogType.VerifyScopes,
-                    LogLevel = GorgiasLogLevel.Information,
-                    Title = "store deactivated",
-                    Description = string.Empty,
-                    CreatedOnUtc = DateTime.UtcNow
-                });
-
-                return (true, null);
-            }
-            catch (Exception exception)
-            {
-                await LogMessageAsync($"Deactivating Gorgias store failed: {exception.Message}");
-
-                return (false, exception.Message);
-            }
         }
 
         /// <summary>
@@ -350,113 +286,6 @@ public partial class GorgiasService(CurrencySettings currencySettings,
         }
 
         /// <summary>
-        /// Builds the payload sent to the Gorgias Customers API for a customer sync.
-        /// </summary>
-        /// <param name="customer">The customer to export.</param>
-        /// <param name="isRegistered">Whether the customer has a registered account.</param>
-        /// <param name="settings">The current plugin settings.</param>
-        /// <param name="store">The store being synchronized.</param>
-        protected virtual async Task<(GorgiasCustomerRequest Request, Dictionary<string, object> Payload)> BuildPayloadAsync(Customer customer,
-            bool isRegistered, GorgiasSettings settings, Store store)
-        {
-            var addresses = await _customerService.GetCustomerAddressesAsync(customer);
-            var firstAddress = addresses?.FirstOrDefault();
-            var firstName = (customer.FirstName ?? string.Empty).Trim();
-            var lastName = (customer.LastName ?? string.Empty).Trim();
-            var tags = new List<string>();
-            var newsLetterSubscriptions = (await _newsLetterSubscriptionService
-                .GetNewsLetterSubscriptionsByEmailAsync(customer.Email, store.Id))
-                .ToList();
-            var isSubscribed = newsLetterSubscriptions.Any(subscription => subscription.Active);
-
-            if (settings.SyncOwner && store.Id > 0 && _settingService.GetSettingByKey($"storeinformationsettings.storeowner-{store.Id}", string.Empty) is string owner &&
-                !string.IsNullOrEmpty(owner) &&
-                store.Name.Contains(owner, StringComparison.InvariantCultureIgnoreCase))
-                tags.Add(settings.OwnerTag.Trim());
-
-            if (isSubscribed)
-                tags.Add(settings.ZENDATRANewsLetterNoteGorgiasTag.Trim());
-
-            var channels = new List<GorgiasCustomerChannel>();
-            var externalId = isRegistered ? customer.Id.ToString() : $"guest-{customer.Id}";
-
-            if (!string.IsNullOrWhiteSpace(customer.Email))
-            {
-                channels.Add(new GorgiasCustomerChannel
-                {
-                    PreferredChannel = true,
-                    Type = GorgiasChannelType.Email,
-                    Address = customer.Email.Trim(),
-                    ExternalId = externalId
-                });
-            }
-
-            var phone = !string.IsNullOrWhiteSpace(customer.Phone) ? customer.Phone : firstAddress?.PhoneNumber;
-
-            if (IsPhoneNumber(phone))
-            {
-                channels.Add(new GorgiasCustomerChannel
-                {
-                    PreferredChannel = string.IsNullOrWhiteSpace(customer.Email),
-                    Type = GorgiasChannelType.Phone,
-                    Address = phone.Trim(),
-                    ExternalId = externalId
-                });
-            }
-
-            var note = (await _logService.GetCustomerNoteAsync(settings, store.Id, customer.Id, CancellationToken.None))?.NoteMarkdown;
-
-            if (string.IsNullOrWhiteSpace(note))
-            {
-                var externalOrders = await _logService.GetExternalOrderDigestsAsync(
-                    settings,
-                    store.Id,
-                    customer.Id,
-                    CancellationToken.None);
-
-                var orderStats = await GetStatisticsAsync(externalOrders);
-
-                note = $"Nop Commerce: <br>" +
-                    $"Number of orders: {orderStats.Count}<br>" +
-                    $"AVG: {orderStats.AverageOrder}<br>" +
-                    $"Total: {orderStats.TotalSpent}<br>";
-            }
-
-            var request = new GorgiasCustomerRequest
-            {
-                Name = string.IsNullOrWhiteSpace(lastName) ? firstName : $"{firstName} {lastName}".Trim(),
-                Firstname = firstName,
-                Lastname = lastName,
-                Email = customer.Email,
-                Language = settings.UseLanguage ? (await _languageService.GetLanguageByIdAsync(customer.LanguageId))?.UniqueSeoCode : null,
-                Timezone = settings.SyncTimeZone ? customer.TimeZoneId : null,
-                Channels = channels,
-                Note = note,
-                Data = new Dictionary<string, object>
-                {
-                    { "nopcommerce_customer_number", customer.Id },
-                    { "nopcommerce_is_subscribed", isSubscribed },
-                    { "nopcommerce_account_type", isRegistered ? "registered" : "guest" },
-                    { "nopcommerce_is_newsletter_subscribed", isSubscribed },
-                    { "nopcommerce_store", store.Name },
-                    { "nopcommerce_company", customer.Company },
-                    { "nopcommerce_tax_number", customer.VatNumber },
-                    { "nopcommerce_reward_point", await _rewardPointService.GetRewardPointsBalanceAsync(customer.Id, store.Id) }
-                },
-                Tags = tags.ToArray()
-            };
-
-            var payload = new Dictionary<string, object>(request.Data)
-            {
-                { "firstname", customer.FirstName },
-                { "lastname", customer.LastName },
-                { "name", customer.FirstName }
-            };
-
-            return (request, payload);
-        }
-
-        /// <summary>
         /// Marks a queue record as intentionally skipped and writes a log entry.
         /// </summary>
         protected virtual async Task<GorgiasSyncResult> SkipSyncAsync(GorgiasCustomerSync record, GorgiasSettings settings, string reason)
@@ -466,7 +295,7 @@ public partial class GorgiasService(CurrencySettings currencySettings,
             record.NextAttemptOnUtc = null;
 
             await _customerSyncService.UpdateAsync(record);
-            await _logService.LogAsync(settings, record.StoreId, GorgiasLogType.CustomerExport, GorgiasLogLevel.Information,
+            await _logService.LogAsync(settings, record.StoreId, GorgiasLogType.CustomerSync, GorgiasLogLevel.Success,
                 $"Customer #{record.CustomerId} was skipped: {reason}", null, customerId: record.CustomerId);
 
             return new GorgiasSyncResult { Skipped = true, Error = reason, GorgiasCustomerId = record.GorgiasCustomerId };
@@ -482,7 +311,7 @@ public partial class GorgiasService(CurrencySettings currencySettings,
             record.NextAttemptOnUtc = retryAtUtc.HasValue && retryAtUtc.Value > DateTime.UtcNow ? retryAtUtc.Value.AddMinutes(1) : DateTime.UtcNow.Add(GorgiasDefaults.ConnectionProblemDelay);
 
             await _customerSyncService.UpdateAsync(record);
-            await _logService.LogAsync(settings, record.StoreId, GorgiasLogType.ConnectionProblem, GorgiasLogLevel.Warning,
+            await _logService.LogAsync(settings, record.StoreId, GorgiasLogType.Connection, GorgiasLogLevel.Warning,
                 $"Gorgias export was postponed: {error}. Customer #{record.CustomerId} will be retried at {record.NextAttemptOnUtc:O} (UTC).",
                 details, customerId: record.CustomerId);
 
@@ -500,15 +329,26 @@ public partial class GorgiasService(CurrencySettings currencySettings,
 
             var maxAttempts = Math.Max(1, settings.MaxSyncAttempts);
             var abandoned = RegisterFailedAttempt(record, settings, error, retryable);
-            record.Status = abandoned ? GorgiasSyncStatus.Abandoned : GorgiasSyncStatus.Error;
+            record.Status = abandoned ? GorgiasSyncStatus.Abandoned : GorgiasSyncStatus.Failed;
 
             await _customerSyncService.UpdateAsync(record);
-            await _logService.LogAsync(settings, record.StoreId, GorgiasLogType.CustomerExport, GorgiasLogLevel.Warning,
+            await _logService.LogAsync(settings, record.StoreId, GorgiasLogType.CustomerSync, GorgiasLogLevel.Warning,
                 $"Customer #{record.CustomerId} was not created in Gorgias (attempt {record.Attempts}/{maxAttempts}): {error}" +
                 (abandoned ? ". Attempts exhausted." : $". Next retry at {record.NextAttemptOnUtc:O} (UTC)."), details,
                 customerId: record.CustomerId);
 
             return new GorgiasSyncResult { Error = error, GorgiasCustomerId = record.GorgiasCustomerId };
+        }
+
+        /// <summary>
+        /// Handles a failed Gorgias API response: a connection problem postpones the record, any other failure is registered as a failed attempt.
+        /// </summary>
+        protected virtual Task<GorgiasSyncResult> FailSyncAsync<TResult>(GorgiasCustomerSync record, GorgiasSettings settings,
+            string error, string details, GorgiasResponse<TResult> response)
+        {
+            return response.IsConnectionProblem
+                ? PostponeSyncAsync(record, settings, response.Error, response.RetryAtUtc, details)
+                : FailSyncAsync(record, settings, error, details, !response.IsClientError);
         }
 
         #endregion

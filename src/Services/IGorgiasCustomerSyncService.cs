@@ -26,7 +26,7 @@ public interface IGorgiasCustomerSyncService
 
     Task<GorgiasCustomerSync> QueueCustomerAsync(Customer customer, int storeId, GorgiasSyncSource source);
 
-    Task<(int processed, int skipped)> QueueAllRegisteredAsync(int? storeId, DateTime? registeredFromUtc);
+    Task<(int Queued, int AlreadyQueued)> QueueAllRegisteredAsync(int? storeId, DateTime? registeredFromUtc);
 
     Task<int> GetCustomerStoreIdAsync(Customer customer);
 }

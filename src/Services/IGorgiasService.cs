@@ -14,9 +14,9 @@ public interface IGorgiasService
     GorgiasConnection CreateConnection(GorgiasSettings settings, int storeId);
 
     // Connection details
-    Task<(GorgiasAccount account, string message)> TestConnectionAsync(int storeScope);
+    Task<(GorgiasAccount Account, string Error)> TestConnectionAsync(int storeScope);
 
-    Task<(bool, string)> DisconnectAsync(int storeScope);
+    Task<(bool Success, string Error)> DisconnectAsync(int storeScope);
     
     Task<string> CheckLicenseAsync();
 
@@ -28,7 +28,7 @@ public interface IGorgiasService
 
     Task<(GorgiasCustomerSync record, GorgiasSyncResult result)> SyncCustomerManuallyAsync(int customerId);
 
-    Task<(int requeued, int skipped)> QueueRecordsAsync(IList<int> recordIds);
+    Task<(int Queued, int Skipped)> QueueRecordsAsync(IList<int> recordIds);
 
     Task HandleCustomerEventAsync(Customer customer, GorgiasSyncSource source);
 
@@ -41,7 +41,7 @@ public interface IGorgiasService
     Task<GorgiasOrderStatistics> GetStatisticsAsync(IList<Order> orders);
 
     // Order question tickets
-    Task<(long? ticketId, string errorMessage, bool notFound)> CreateOrderQuestionTicketAsync(
+    Task<(long? TicketId, string Error, bool Throttled)> CreateOrderQuestionTicketAsync(
         Order order, Customer customer, string subject, string message, Store store);
 
     Task<string> CreateInternalNoteAsync(GorgiasSettings settings, int storeId, long ticketId, string text);
@@ -49,7 +49,7 @@ public interface IGorgiasService
     Task<string> GetOrderQuestionSubjectAsync(
         GorgiasSettings settings, Order order, Customer customer, Store store);
 
-    Task<(long accountId, long storeId, string storeName)> CreateInGorgiasAsync(int storeScope);
+    Task<(long IntegrationId, long WidgetId, string Error)> CreateInGorgiasAsync(int storeScope);
 
     string GetEndpointUrl(Store store, string path);
 }

@@ -9,7 +9,7 @@ public interface IGorgiasSidebarService
 {
     Task<SidebarResponse> BuildAsync(Store store, GorgiasSettings settings, string email);
 
-    Task<(string json, bool cacheHit, SidebarResponse response)> GetSidebarJsonAsync(
+    Task<(string Json, bool Cached, SidebarResponse Response)> GetSidebarJsonAsync(
         Store store, GorgiasSettings settings, string email, bool refresh);
 
     Task InvalidateAsync(params string[] emails);

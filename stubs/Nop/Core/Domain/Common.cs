@@ -1,0 +1,28 @@
+// Stand-in for nopCommerce (Nop.Core.Domain.Common): addresses and generic attributes.
+namespace Nop.Core.Domain.Common;
+
+public partial class Address : BaseEntity
+{
+    public string FirstName { get; set; }
+    public string LastName { get; set; }
+    public string Email { get; set; }
+    public string Company { get; set; }
+    public int? CountryId { get; set; }
+    public int? StateProvinceId { get; set; }
+    public string City { get; set; }
+    public string Address1 { get; set; }
+    public string Address2 { get; set; }
+    public string ZipPostalCode { get; set; }
+    public string PhoneNumber { get; set; }
+    public DateTime CreatedOnUtc { get; set; }
+}
+
+/// <summary>A named value attached to any entity (KeyGroup is the entity type name), per store</summary>
+public partial class GenericAttribute : BaseEntity
+{
+    public int EntityId { get; set; }
+    public string KeyGroup { get; set; }
+    public string Key { get; set; }
+    public string Value { get; set; }
+    public int StoreId { get; set; }
+}
