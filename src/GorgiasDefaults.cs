@@ -235,7 +235,7 @@ namespace MelveVo.Plugin.Misc.Gorgias
 
         public static string GetViewPath(string viewName)
         {
-            return "Plugins/MelveVo.Misc.Gorgias/Views/" + viewName + ".cshtml";
+            return "~/Plugins/MelveVo.Misc.Gorgias/Views/" + viewName + ".cshtml";
         }
 
         #endregion

@@ -120,11 +120,11 @@ public class GorgiasModelFactory(IDateTimeHelper dateTimeHelper,
 
         return new List<ActionButtonRowModel>
         {
-            await row("CancelOrder", "CancelOrder", "{{ticket.customer.externalId}}{{ticket.trigger.params.orderId}}", settings.AllowCancelOrder),
-            await row("RefundOrder", "RefundOrder", string.Empty, settings.AllowRefund),
-            await row("RefundOrderPartially", "RefundOrder", "&amount={{ticket.trigger.params.adjustedPrice}}", settings.AllowPartialRefund),
-            await row("ResendOrderConfirmation", "ResendOrderConfirmation", string.Empty, settings.AllowResendOrderConfirmation),
-            await row("CreateNewOrderNote", "CreateNewOrderNote", "%20OrderId%20{{ticket.trigger.params.orderId}}", settings.AllowAddOrderNote)
+            await row("CancelOrder", GorgiasDefaults.CancelOrderPath, "{{ticket.customer.externalId}}{{ticket.trigger.params.orderId}}", settings.AllowCancelOrder),
+            await row("RefundOrder", GorgiasDefaults.RefundOrderPath, string.Empty, settings.AllowRefund),
+            await row("RefundOrderPartially", GorgiasDefaults.PartialRefundPath, "&amount={{ticket.trigger.params.adjustedPrice}}", settings.AllowPartialRefund),
+            await row("ResendOrderConfirmation", GorgiasDefaults.ResendConfirmationPath, string.Empty, settings.AllowResendOrderConfirmation),
+            await row("CreateNewOrderNote", GorgiasDefaults.AddNotePath, "%20OrderId%20{{ticket.trigger.params.orderId}}", settings.AllowAddOrderNote)
         };
     }
 

@@ -260,9 +260,7 @@ public class GorgiasStandIn
             var kept = old.FirstOrDefault(item => channel["id"] is JValue { Value: not null } && (long)item["id"] == (long)channel["id"] ||
                 (string)item["type"] == (string)channel["type"] &&
                 string.Equals((string)item["address"], (string)channel["address"], StringComparison.OrdinalIgnoreCase));
-            var copy = (JObject)channel.DeepClone();
-            copy["id"] = kept != null ? (long)kept["id"] : ++_lastId;
-            return copy;
+            return WithId((JObject)channel.DeepClone(), kept != null ? (long)kept["id"] : ++_lastId);
         }));
     }
 
@@ -275,18 +273,24 @@ public class GorgiasStandIn
         return customer;
     }
 
+    private static JObject WithId(JObject item, long id)
+    {
+        item.Remove("id");
+        item.AddFirst(new JProperty("id", id));
+
+        return item;
+    }
+
     private JObject NewMessage(JObject ticket, JObject message)
     {
-        message["id"] = ++_lastId;
         message["ticket_id"] = ticket["id"];
 
-        return message;
+        return WithId(message, ++_lastId);
     }
 
     private JObject Store(List<JObject> items, JObject body)
     {
-        body["id"] = ++_lastId;
-        items.Add(body);
+        items.Add(WithId(body, ++_lastId));
 
         return body;
     }
@@ -349,7 +353,7 @@ public class GorgiasStandIn
             return Message(400, "The ticket needs a customer email.");
 
         var customer = _customers.Find(item => HasEmail(item, email)) ?? NewCustomer((JObject)body["customer"]);
-        body["id"] = ++_lastId;
+        WithId(body, ++_lastId);
         body["customer"] = new JObject { ["id"] = customer["id"], ["email"] = (string)customer["email"] ?? email, ["name"] = customer["name"] };
         if (body["messages"] is not JArray messages)
             body["messages"] = messages = new JArray();
