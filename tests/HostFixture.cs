@@ -1,6 +1,9 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using GorgiasApi;
+using MelveVo.Plugin.Misc.Gorgias;
+using Microsoft.Extensions.Configuration;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -21,6 +24,35 @@ public class HostFixture : WebApplicationFactory<Program>
     }
 
     public GorgiasStandIn Gorgias => Services.GetRequiredService<GorgiasStandIn>();
+
+    /// <summary>
+    /// Changes and saves the plugin settings of all stores (store 0) through the host's setting service
+    /// </summary>
+    public Task<GorgiasSettings> SaveSettingsAsync(Action<GorgiasSettings> change) => InScopeAsync(async services =>
+    {
+        var settingService = services.GetRequiredService<Nop.Services.Configuration.ISettingService>();
+        var settings = await settingService.LoadSettingAsync<GorgiasSettings>();
+        change(settings);
+        await settingService.SaveSettingAsync(settings);
+        return settings;
+    });
+
+    /// <summary>
+    /// Sets the Gorgias stand-in's account as the plugin's API credentials
+    /// </summary>
+    public void Connect(GorgiasSettings settings)
+    {
+        var configuration = Services.GetRequiredService<IConfiguration>();
+        settings.Subdomain = configuration["GorgiasStandIn:Domain"];
+        settings.ApiUsername = configuration["GorgiasStandIn:Username"];
+        settings.ApiKey = configuration["GorgiasStandIn:ApiKey"];
+    }
+
+    /// <summary>
+    /// Calls a protected method of a plugin service (code that lies past the licence check)
+    /// </summary>
+    public static Task<T> CallAsync<T>(object service, string method, params object[] arguments) =>
+        (Task<T>)service.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)!.Invoke(service, arguments);
 
     /// <summary>
     /// Runs the given code in a new service scope of the host
