@@ -8,6 +8,7 @@ using Example;
 using GorgiasApi;
 using MelveVo.Plugin.Misc.Gorgias;
 using Microsoft.Extensions.FileProviders;
+using Microsoft.Extensions.FileProviders.Physical;
 using Nop.Core.Infrastructure;
 using Nop.Services.Plugins;
 using Nop.Services.ScheduleTasks;
@@ -22,7 +23,8 @@ var descriptor = JsonSerializer.Deserialize<PluginDescriptor>(File.ReadAllText(d
 builder.Services.AddNopStandIn(plugin);
 builder.Services.AddControllersWithViews()
     .AddApplicationPart(plugin)
-    .AddRazorRuntimeCompilation(options => options.FileProviders.Add(new PhysicalFileProvider(AppContext.BaseDirectory)));
+    .AddRazorRuntimeCompilation(options => options.FileProviders.Add(new PhysicalFileProvider(AppContext.BaseDirectory, ExclusionFilters.None)));
+builder.Services.AddAuthentication("Cookies").AddCookie("Cookies");
 builder.Services.AddSingleton<INopFileProvider>(new NopFileProvider(builder.Environment.ContentRootPath));
 
 foreach (var startup in Instances<INopStartup>(plugin).OrderBy(startup => startup.Order))
@@ -43,14 +45,15 @@ var standInUrl = builder.Configuration["GorgiasStandIn:Url"];
 builder.Services.AddTransient(_ => new GorgiasAddressHandler(new Uri(standInUrl)));
 builder.Services.ConfigureHttpClientDefaults(http => http.AddHttpMessageHandler<GorgiasAddressHandler>());
 
-var gorgias = GorgiasStandIn.Start(standInUrl, builder.Configuration["GorgiasStandIn:Domain"],
-    builder.Configuration["GorgiasStandIn:Username"], builder.Configuration["GorgiasStandIn:ApiKey"]);
-builder.Services.AddSingleton(gorgias);
+builder.Services.AddSingleton(_ => GorgiasStandIn.Start(standInUrl, builder.Configuration["GorgiasStandIn:Domain"],
+    builder.Configuration["GorgiasStandIn:Username"], builder.Configuration["GorgiasStandIn:ApiKey"]));
 
 builder.Services.AddSingleton<TaskRunner>();
 builder.Services.AddHostedService(services => services.GetRequiredService<TaskRunner>());
 
 var app = builder.Build();
+//started after the host is built, so that the host is the first one built (WebApplicationFactory takes that one)
+var gorgias = app.Services.GetRequiredService<GorgiasStandIn>();
 EngineContext.Current.ServiceProvider = app.Services;
 Directory.CreateDirectory(Path.Combine(app.Environment.ContentRootPath, "Logs"));
 app.Lifetime.ApplicationStopping.Register(() => gorgias.StopAsync().Wait());

@@ -49,7 +49,7 @@ public class GorgiasLogController : BaseAdminController
 
     private async Task PrepareSearchModelAsync(GorgiasLogSearchModel searchModel)
     {
-        var allText = await _localizationService.GetResourceAsync("");
+        var allText = await _localizationService.GetResourceAsync("Admin.Common.All");
 
         searchModel.SetGridPageSize();
 

@@ -135,8 +135,8 @@ public class GorgiasPublicController : BasePublicController
         var subject = string.IsNullOrWhiteSpace(model.Subject)
             ? await _gorgiasService.GetOrderQuestionSubjectAsync(settings, order, customer, store)
             : CommonHelper.EnsureMaximumLength(model.Subject.Trim(), 255);
-        var (ticketId, _, isError) = await _gorgiasService.CreateOrderQuestionTicketAsync(order, customer, subject, message, store);
-        if (isError)
+        var (ticketId, error, _) = await _gorgiasService.CreateOrderQuestionTicketAsync(order, customer, subject, message, store);
+        if (!string.IsNullOrEmpty(error))
         {
             ModelState.AddModelError(string.Empty, await _localizationService.GetResourceAsync("DirectMessage.AskQuestionOnOrder.CreateTicketErrorMessage"));
             return View(GorgiasDefaults.GetViewPath(".Public.Checkout.AskAboutOrder"), model);

@@ -80,7 +80,7 @@ public partial class GorgiasSettingsController : BaseAdminController
         settings.OrderQuestionEnabled = model.OrderQuestionEnabled;
         settings.OrderQuestionTags = model.OrderQuestionTags?.Trim() ?? string.Empty;
         settings.OrderQuestionSubjectTemplate = string.IsNullOrWhiteSpace(model.OrderQuestionSubjectTemplate)
-            ? "{orderId}来自：{email}: {orderStatus} 订单"
+            ? GorgiasDefaults.DefaultOrderQuestionSubjectTemplate
             : model.OrderQuestionSubjectTemplate.Trim();
         settings.OrderQuestionMinutesBetweenTickets = Math.Clamp(model.OrderQuestionMinutesBetweenTickets, 0, 1440);
         settings.LogMode = ParseEnum<IntegrationLogMode>(model.LogModeId, IntegrationLogMode.All);

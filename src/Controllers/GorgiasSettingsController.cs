@@ -272,7 +272,7 @@ public partial class GorgiasSettingsController : BaseAdminController
 				return Json(new
 				{
 					success = false,
-					message = "EvmeVia.Gorgias.Sidebar.NoActiveStore"
+					message = await _localizationService.GetResourceAsync("EvmeVia.Gorgias.Sidebar.NoActiveStore")
 				});
 			}
 
@@ -284,7 +284,7 @@ public partial class GorgiasSettingsController : BaseAdminController
 				return Json(new
 				{
 					success = false,
-					message = "EvmeVia.Gorgias.Sidebar.MissingEmailInput"
+					message = await _localizationService.GetResourceAsync("EvmeVia.Gorgias.Sidebar.MissingEmailInput")
 				});
 			}
 
@@ -354,7 +354,7 @@ public partial class GorgiasSettingsController : BaseAdminController
 	{
 		if (await _testDataPlugin.RenewTrialPeriodAsync())
 		{
-			_notificationService.SuccessNotification("EvmeVia.Gorgias.Extend.Success");
+			_notificationService.SuccessNotification(await _localizationService.GetResourceAsync("EvmeVia.Gorgias.Extend.Success"));
 		}
 		else if (_testDataPlugin.HasErrors())
 		{

@@ -84,7 +84,7 @@ namespace MelveVo.Plugin.Misc.Gorgias.Services
             var storeEmail = from?.Email;
 
             var storeUrl = GetStoreUrl(store);
-            var adminUrl = $"{storeUrl}/Admin/Order/Edit/{order.Id}";
+            var adminUrl = $"{storeUrl}Admin/Order/Edit/{order.Id}";
             var total = await _priceFormatter.FormatPriceAsync(
                 _currencyService.ConvertCurrency(order.OrderTotal, order.CurrencyRate),
                 true,

@@ -38,7 +38,7 @@ public partial class GorgiasService : IGorgiasService
         await _settingService.ClearCacheAsync();
 
         await _logService.LogAsync(settings, storeScope, GorgiasLogType.Connection, GorgiasLogLevel.Success,
-            storeScope == 0 ? "Gorgias connection successful" : "Gorgias connection successful (store scope)");
+            storeScope == 0 ? "Gorgias disconnected" : "Gorgias disconnected (store scope)");
 
         return (true, null);
     }

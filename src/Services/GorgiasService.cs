@@ -290,6 +290,7 @@ public partial class GorgiasService(CurrencySettings currencySettings,
         /// </summary>
         protected virtual async Task<GorgiasSyncResult> SkipSyncAsync(GorgiasCustomerSync record, GorgiasSettings settings, string reason)
         {
+            reason = await _localizationService.GetResourceAsync(reason);
             record.Status = GorgiasSyncStatus.Skipped;
             record.LastError = CommonHelper.EnsureMaximumLength(reason, 4000);
             record.NextAttemptOnUtc = null;
@@ -326,6 +327,7 @@ public partial class GorgiasService(CurrencySettings currencySettings,
         {
             if (string.IsNullOrWhiteSpace(error))
                 error = "The customer was not created in Gorgias.";
+            error = await _localizationService.GetResourceAsync(error);
 
             var maxAttempts = Math.Max(1, settings.MaxSyncAttempts);
             var abandoned = RegisterFailedAttempt(record, settings, error, retryable);

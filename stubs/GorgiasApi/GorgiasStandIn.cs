@@ -222,7 +222,7 @@ public class GorgiasStandIn
         return context.Response.WriteAsync(json.ToString(Formatting.None));
     }
 
-    private static JObject GateError(string message) => new() { ["error"] = new JObject { ["msg"] = message } };
+    private static JObject GateError(string message) => new() { ["error"] = new JObject { ["message"] = message } };
 
     private static (int, JToken) Message(int status, string message) => (status, new JObject { ["message"] = message });
 
