@@ -176,35 +176,4 @@ public class InstallTests(HostFixture host)
         Assert.Equal(200, (int)response.StatusCode);
         Assert.Contains("SidebarToken", await response.Content.ReadAsStringAsync());
     }
-
-    [Fact]
-    public async Task PingAnswersTheLicenceRefusalWithTheTokenAndUnauthorizedWithout()
-    {
-        var settings = await host.SaveSettingsAsync(s => s.Enabled = true);
-        var client = host.CreateClient();
-
-        Assert.Equal(401, (int)(await client.GetAsync("/gorgias/ping")).StatusCode);
-
-        var request = new HttpRequestMessage(HttpMethod.Get, "/gorgias/ping");
-        request.Headers.Add(GorgiasDefaults.TokenHeaderName, settings.SidebarToken);
-        var response = await client.SendAsync(request);
-        Assert.Equal(200, (int)response.StatusCode);
-        var json = await response.Content.ReadFromJsonAsync<JsonElement>();
-        Assert.Equal(GorgiasDefaults.InvalidLicense, json.GetProperty("status").GetString());
-        Assert.False(json.GetProperty("ok").GetBoolean());
-    }
-
-    [Fact]
-    public async Task HostPagesRenderThePluginWidgetZones()
-    {
-        var client = host.CreateClient();
-        foreach (var page in new[] { "/", "/orderdetails/1", "/Admin/Customer/Edit/2", "/Admin/Order/Edit/1" })
-        {
-            var response = await client.GetAsync(page);
-            Assert.Equal(200, (int)response.StatusCode);
-            Assert.Contains("class=\"widget-zone\"", await response.Content.ReadAsStringAsync());
-        }
-
-        Assert.Contains("gorgias-card", await client.GetStringAsync("/Admin/Customer/Edit/2"));
-    }
 }

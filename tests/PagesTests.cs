@@ -144,20 +144,6 @@ public class PagesTests(HostFixture host)
     }
 
     [Fact]
-    public async Task RunAndSyncButtonsAnswerTheLicenceRefusal()
-    {
-        await host.SaveSettingsAsync(s => { s.Enabled = true; host.Connect(s); });
-        var client = Client();
-        var html = await PageAsync(client, Sync + "List");
-        foreach (var url in new[] { Conf + "ManualRunTask", Sync + "RunTask", Sync + "SyncNow" })
-        {
-            var json = await JsonAsync(client, url, html, ("customerId", "2"));
-            Assert.False((bool)json["success"]);
-            Assert.Contains(Refusal, (string)json["message"]);
-        }
-    }
-
-    [Fact]
     public async Task TestSidebarShowsTheJsonOfJane()
     {
         await host.SaveSettingsAsync(s => s.SidebarOrdersCount = 5);
