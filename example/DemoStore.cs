@@ -13,6 +13,7 @@ using Nop.Core.Domain.Stores;
 using Nop.Data;
 using Nop.Data.Migrations;
 using Nop.Services.Configuration;
+using Nop.Services.Localization;
 
 namespace Example;
 
@@ -41,6 +42,13 @@ public static class DemoStore
         var currency = await Insert(new Currency { Name = "US Dollar", CurrencyCode = "USD", Rate = 1, DisplayLocale = "en-US" });
         var emailAccount = await Insert(new EmailAccount { Email = "shop@example.com", DisplayName = store.Name });
 
+        //the host's own texts that the plugin's pages use
+        await provider.GetRequiredService<ILocalizationService>().AddOrUpdateLocaleResourceAsync(new Dictionary<string, string>
+        {
+            ["Admin.Common.All"] = "All",
+            ["Admin.System.Log.Deleted"] = "The log entry was deleted."
+        });
+
         var settingService = provider.GetRequiredService<ISettingService>();
         await settingService.SaveSettingAsync(new CurrencySettings { PrimaryStoreCurrencyId = currency.Id });
         await settingService.SaveSettingAsync(new EmailAccountSettings { DefaultEmailAccountId = emailAccount.Id });
@@ -61,27 +69,22 @@ public static class DemoStore
             return customer;
         }
 
-        async Task<Address> AddAddress(Customer customer, string email, string firstName, string lastName, string address1, string city)
+        Task<Address> AddAddress(string email, string firstName, string lastName, string address1, string city) => Insert(new Address
         {
-            var address = await Insert(new Address
-            {
-                Email = email, FirstName = firstName, LastName = lastName, Address1 = address1, City = city,
-                ZipPostalCode = "10001", PhoneNumber = "+1 212 555 0100", CreatedOnUtc = now
-            });
-            await Insert(new CustomerAddressMapping { CustomerId = customer.Id, AddressId = address.Id });
-            return address;
-        }
+            Email = email, FirstName = firstName, LastName = lastName, Address1 = address1, City = city,
+            ZipPostalCode = "10001", PhoneNumber = "+1 212 555 0100", CreatedOnUtc = now
+        });
 
         await AddCustomer(AdminEmail, "Alex", "Admin", administrators, registered);
 
         var jane = await AddCustomer(CustomerEmail, "Jane", "Doe", registered);
         jane.Phone = "+1 212 555 0101";
-        jane.BillingAddressId = (await AddAddress(jane, CustomerEmail, "Jane", "Doe", "1 Main Street", "New York")).Id;
-        jane.ShippingAddressId = (await AddAddress(jane, CustomerEmail, "Jane", "Doe", "5 Harbour Road", "Boston")).Id;
+        jane.BillingAddressId = (await AddAddress(CustomerEmail, "Jane", "Doe", "1 Main Street", "New York")).Id;
+        jane.ShippingAddressId = (await AddAddress(CustomerEmail, "Jane", "Doe", "5 Harbour Road", "Boston")).Id;
         await provider.GetRequiredService<IRepository<Customer>>().UpdateAsync(jane, false);
 
         var guest = await AddCustomer(null, null, null, guests);
-        var guestAddress = await AddAddress(guest, GuestEmail, "Sam", "Guest", "9 Side Lane", "Chicago");
+        var guestAddress = await AddAddress(GuestEmail, "Sam", "Guest", "9 Side Lane", "Chicago");
 
         var mug = await Insert(new Product { Name = "Coffee mug", Sku = "MUG-01" });
         var shirt = await Insert(new Product { Name = "T-shirt", Sku = "TEE-01" });

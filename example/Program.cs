@@ -25,9 +25,9 @@ builder.Services.AddControllersWithViews()
     .AddApplicationPart(plugin)
     .AddRazorRuntimeCompilation(options => options.FileProviders.Add(new PhysicalFileProvider(AppContext.BaseDirectory, ExclusionFilters.None)));
 builder.Services.AddAuthentication("Cookies").AddCookie("Cookies");
-builder.Services.AddSingleton<INopFileProvider>(new NopFileProvider(builder.Environment.ContentRootPath));
 
-foreach (var startup in Instances<INopStartup>(plugin).OrderBy(startup => startup.Order))
+var startups = Instances<INopStartup>(plugin).OrderBy(startup => startup.Order).ToList();
+foreach (var startup in startups)
     startup.ConfigureServices(builder.Services, builder.Configuration);
 
 foreach (var task in plugin.GetTypes().Where(type => typeof(IScheduleTask).IsAssignableFrom(type) && !type.IsAbstract))
@@ -60,6 +60,8 @@ app.Lifetime.ApplicationStopping.Register(() => gorgias.StopAsync().Wait());
 
 await DemoStore.InstallAsync(app.Services, app.Configuration);
 
+foreach (var startup in startups)
+    startup.Configure(app);
 app.UseRouting();
 foreach (var provider in Instances<IRouteProvider>(plugin).OrderByDescending(provider => provider.Priority))
     provider.RegisterRoutes(app);

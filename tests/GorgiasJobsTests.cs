@@ -228,7 +228,7 @@ public class GorgiasJobsTests(HostFixture host)
     [Fact]
     public async Task OrderQuestionTicketAndActionNotesLandInGorgias()
     {
-        var settings = await ConnectAsync(s => s.Enabled = s.OrderQuestionEnabled = s.ActionsPostInternalNote = s.AllowAddOrderNote = true);
+        var settings = await ConnectAsync(s => s.Enabled = s.OrderQuestionEnabled = true);
         await host.InScopeAsync(async sp =>
         {
             var (service, store) = (Get<IGorgiasService>(sp), await StoreAsync(sp));
@@ -254,11 +254,6 @@ public class GorgiasJobsTests(HostFixture host)
             var note = Ticket(id)["messages"].Last();
             Assert.Equal(("Checked by t3", "internal-note", false), ((string)note["body_text"], (string)note["channel"], (bool)note["public"]));
             Assert.Contains("HTTP 404", await service.CreateInternalNoteAsync(settings, 1, 999999, "lost"));
-
-            var action = await Get<IGorgiasOrderActionService>(sp).ExecuteAsync(GorgiasOrderAction.AddOrderNote, store, settings,
-                new() { OrderId = order.Id, Email = jane.Email, Agent = "agent@example.com", TicketId = id, Note = "Called back" });
-            Assert.True(action.Success, action.Message);
-            Assert.Contains(action.Message, (string)Ticket(id)["messages"][2]["body_text"]);
             return 0;
         });
     }

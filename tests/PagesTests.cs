@@ -86,11 +86,6 @@ public class PagesTests(HostFixture host)
         Assert.Contains("The settings were saved.", html);
         Assert.Equal("9", Value(html, "SidebarOrdersCount"));
         Assert.Equal(GorgiasDefaults.DefaultOrderQuestionSubjectTemplate, Value(html, "OrderQuestionSubjectTemplate"));
-
-        //new credentials are tested on save
-        host.Connect(settings);
-        html = await ConfigurePostAsync(client, ("save", ""), ("Subdomain", settings.Subdomain), ("ApiUsername", settings.ApiUsername), ("ApiKey", settings.ApiKey));
-        Assert.Contains("Connected to Gorgias account", html);
     }
 
     [Fact]

@@ -13,7 +13,6 @@ public static class InstallLocaleResources
     /// </summary>
     private static readonly Dictionary<string, string> _resources = new()
     {
-        ["Admin.Common.All"] = "All",
         ["Admin.MelveVo.Plugin.Misc.Gorgias.Card.Customer.GorgiasId"] = "Gorgias ID",
         ["Admin.MelveVo.Plugin.Misc.Gorgias.Card.Customer.LastError"] = "Last error",
         ["Admin.MelveVo.Plugin.Misc.Gorgias.Card.Customer.NextAttemptOn"] = "Next attempt on",
@@ -156,7 +155,6 @@ public static class InstallLocaleResources
         ["Admin.MelveVo.Plugin.Misc.Gorgias.Sync.Title"] = "Gorgias customer sync queue",
         ["Admin.Plugins.Gorgias.Connection.Failed"] = "Connection to Gorgias failed: {0}",
         ["Admin.Plugins.Gorgias.Connection.Success"] = "Connected to Gorgias account {0} ({1}).",
-        ["Admin.System.Log.Deleted"] = "The log entry was deleted.",
         ["DirectMessage.AskQuestionOnOrder.CaptchaErrorMessage"] = "The CAPTCHA is not valid.",
         ["DirectMessage.AskQuestionOnOrder.CreateTicketErrorMessage"] = "Your question could not be sent. Please try again later.",
         ["DirectMessage.AskQuestionOnOrder.EmptyErrorMessage"] = "Please enter your question.",
@@ -235,12 +233,18 @@ public static class InstallLocaleResources
         ["Plugins.Misc.Gorgias.Token.Regenerate.Confirmed"] = "A new token was created.",
     };
 
+    /// <summary>
+    /// Adds the plugin's resources
+    /// </summary>
     public static async Task InstallAsync()
     {
         var localizationService = EngineContext.Current.Resolve<ILocalizationService>();
         await localizationService.AddOrUpdateLocaleResourceAsync(_resources);
     }
 
+    /// <summary>
+    /// Deletes the plugin's resources
+    /// </summary>
     public static async Task UnInstallAsync()
     {
         var localizationService = EngineContext.Current.Resolve<ILocalizationService>();

@@ -9,23 +9,11 @@ public static class AsyncIQueryableExtensions
     public static Task<List<TSource>> ToListAsync<TSource>(this IQueryable<TSource> source)
         => Task.FromResult(source.ToList());
 
-    public static Task<TSource> FirstOrDefaultAsync<TSource>(this IQueryable<TSource> source)
-        => Task.FromResult(source.FirstOrDefault());
-
     public static Task<TSource> FirstOrDefaultAsync<TSource>(this IQueryable<TSource> source, Expression<Func<TSource, bool>> predicate)
         => Task.FromResult(source.FirstOrDefault(predicate));
 
-    public static Task<int> CountAsync<TSource>(this IQueryable<TSource> source)
-        => Task.FromResult(source.Count());
-
     public static Task<int> CountAsync<TSource>(this IQueryable<TSource> source, Expression<Func<TSource, bool>> predicate)
         => Task.FromResult(source.Count(predicate));
-
-    public static Task<bool> AnyAsync<TSource>(this IQueryable<TSource> source)
-        => Task.FromResult(source.Any());
-
-    public static Task<bool> AnyAsync<TSource>(this IQueryable<TSource> source, Expression<Func<TSource, bool>> predicate)
-        => Task.FromResult(source.Any(predicate));
 
     /// <summary>Page <paramref name="pageIndex"/> (0-based) of the query with its total count</summary>
     public static Task<IPagedList<TSource>> ToPagedListAsync<TSource>(this IQueryable<TSource> source, int pageIndex, int pageSize, bool getOnlyTotalCount = false)

@@ -19,6 +19,4 @@ public partial interface IStaticCacheManager
 
     /// <summary>Removes every key starting with the prefix or registered under it</summary>
     Task RemoveByPrefixAsync(string prefix, params object[] prefixParameters);
-
-    Task ClearAsync();
 }

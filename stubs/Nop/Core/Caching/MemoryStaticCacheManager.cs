@@ -83,11 +83,5 @@ public partial class MemoryStaticCacheManager : IStaticCacheManager
         return Task.CompletedTask;
     }
 
-    public virtual Task ClearAsync()
-    {
-        _entries.Clear();
-        return Task.CompletedTask;
-    }
-
     #endregion
 }

@@ -45,12 +45,6 @@ public partial class CustomerCustomerRoleMapping : BaseEntity
     public int CustomerRoleId { get; set; }
 }
 
-public partial class CustomerAddressMapping : BaseEntity
-{
-    public int CustomerId { get; set; }
-    public int AddressId { get; set; }
-}
-
 public partial class CustomerSettings : ISettings
 {
     public bool AllowCustomersToSetTimeZone { get; set; }

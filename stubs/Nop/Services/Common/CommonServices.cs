@@ -9,7 +9,6 @@ namespace Nop.Services.Common;
 public partial interface IAddressService
 {
     Task<Address> GetAddressByIdAsync(int addressId);
-    Task InsertAddressAsync(Address address);
 }
 
 public partial class AddressService : IAddressService
@@ -22,8 +21,6 @@ public partial class AddressService : IAddressService
     }
 
     public virtual Task<Address> GetAddressByIdAsync(int addressId) => _addressRepository.GetByIdAsync(addressId);
-
-    public virtual async Task InsertAddressAsync(Address address) => await _addressRepository.InsertAsync(address);
 }
 
 public partial interface IGenericAttributeService

@@ -34,8 +34,6 @@ namespace Nop.Services.Configuration
 
     public partial interface ISettingService
     {
-        T GetSettingByKey<T>(string key, T defaultValue = default, int storeId = 0, bool loadSharedValueIfNotFound = false);
-        Task SetSettingAsync<T>(string key, T value, int storeId = 0, bool clearCache = true);
         Task<T> LoadSettingAsync<T>(int storeId = 0) where T : ISettings, new();
         Task<ISettings> LoadSettingAsync(Type type, int storeId = 0);
         Task SaveSettingAsync<T>(T settings, int storeId = 0) where T : ISettings, new();
@@ -45,7 +43,6 @@ namespace Nop.Services.Configuration
         Task DeleteSettingAsync<T>() where T : ISettings, new();
         Task DeleteSettingAsync<T, TPropType>(T settings, Expression<Func<T, TPropType>> keySelector, int storeId = 0) where T : ISettings, new();
         Task ClearCacheAsync();
-        string GetSettingKey<TSettings, T>(TSettings settings, Expression<Func<TSettings, T>> keySelector) where TSettings : ISettings, new();
     }
 
     public partial class SettingService : ISettingService
@@ -79,16 +76,6 @@ namespace Nop.Services.Configuration
         #endregion
 
         #region Methods
-
-        public virtual T GetSettingByKey<T>(string key, T defaultValue = default, int storeId = 0, bool loadSharedValueIfNotFound = false)
-        {
-            if (string.IsNullOrWhiteSpace(key))
-                return defaultValue;
-
-            var setting = loadSharedValueIfNotFound ? FindWithFallback(key, storeId) : GetStored(key, storeId);
-
-            return setting is null ? defaultValue : ValueConverter.FromText<T>(setting.Value);
-        }
 
         public virtual async Task SetSettingAsync<T>(string key, T value, int storeId = 0, bool clearCache = true)
         {

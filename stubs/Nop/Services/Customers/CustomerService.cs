@@ -1,4 +1,4 @@
-// Stand-in for nopCommerce (Nop.Services.Customers): customers, their roles and addresses, in memory.
+// Stand-in for nopCommerce (Nop.Services.Customers): customers, their roles and their billing and shipping addresses, in memory.
 using Nop.Core;
 using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Customers;
@@ -17,11 +17,9 @@ public partial interface ICustomerService
     /// <summary>Whether the customer has the "Registered" role (an active one when <paramref name="onlyActiveCustomerRoles"/>)</summary>
     Task<bool> IsRegisteredAsync(Customer customer, bool onlyActiveCustomerRoles = true);
     Task<bool> IsAdminAsync(Customer customer, bool onlyActiveCustomerRoles = true);
-    Task<bool> IsInCustomerRoleAsync(Customer customer, string customerRoleSystemName, bool onlyActiveCustomerRoles = true);
     /// <summary>Roles of the customer; inactive ones only when <paramref name="showHidden"/></summary>
     Task<IList<CustomerRole>> GetCustomerRolesAsync(Customer customer, bool showHidden = false);
     Task<CustomerRole> GetCustomerRoleBySystemNameAsync(string systemName);
-    Task<IList<Address>> GetCustomerAddressesAsync(Customer customer);
     Task<Address> GetCustomerBillingAddressAsync(Customer customer);
     Task<Address> GetCustomerShippingAddressAsync(Customer customer);
     Task InsertCustomerAsync(Customer customer);
@@ -35,19 +33,16 @@ public partial class CustomerService : ICustomerService
 {
     private readonly IRepository<Address> _addressRepository;
     private readonly IRepository<Customer> _customerRepository;
-    private readonly IRepository<CustomerAddressMapping> _customerAddressMappingRepository;
     private readonly IRepository<CustomerCustomerRoleMapping> _customerRoleMappingRepository;
     private readonly IRepository<CustomerRole> _customerRoleRepository;
 
     public CustomerService(IRepository<Address> addressRepository,
         IRepository<Customer> customerRepository,
-        IRepository<CustomerAddressMapping> customerAddressMappingRepository,
         IRepository<CustomerCustomerRoleMapping> customerRoleMappingRepository,
         IRepository<CustomerRole> customerRoleRepository)
     {
         _addressRepository = addressRepository;
         _customerRepository = customerRepository;
-        _customerAddressMappingRepository = customerAddressMappingRepository;
         _customerRoleMappingRepository = customerRoleMappingRepository;
         _customerRoleRepository = customerRoleRepository;
     }
@@ -136,15 +131,6 @@ public partial class CustomerService : ICustomerService
     #endregion
 
     #region Addresses
-
-    public virtual Task<IList<Address>> GetCustomerAddressesAsync(Customer customer)
-    {
-        ArgumentNullException.ThrowIfNull(customer);
-        var addressIds = _customerAddressMappingRepository.Table.Where(mapping => mapping.CustomerId == customer.Id)
-            .Select(mapping => mapping.AddressId).ToList();
-
-        return _addressRepository.GetByIdsAsync(addressIds);
-    }
 
     public virtual Task<Address> GetCustomerBillingAddressAsync(Customer customer)
         => _addressRepository.GetByIdAsync(customer?.BillingAddressId);

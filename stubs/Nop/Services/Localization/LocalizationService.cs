@@ -47,7 +47,6 @@ namespace Nop.Services.Localization
     {
         /// <summary>Text of the resource in the working language; the key itself when it is missing</summary>
         Task<string> GetResourceAsync(string resourceKey);
-        Task<string> GetResourceAsync(string resourceKey, int languageId, string defaultValue = null);
         /// <summary>Resource "Enums.{enum type full name}.{member}", else the member's name</summary>
         Task<string> GetLocalizedEnumAsync<TEnum>(TEnum enumValue, int? languageId = null) where TEnum : struct;
         Task<TPropType> GetLocalizedAsync<TEntity, TPropType>(TEntity entity, Expression<Func<TEntity, TPropType>> keySelector,
@@ -57,7 +56,6 @@ namespace Nop.Services.Localization
         /// <summary>Adds or updates the resources for the language, or for every language when null</summary>
         Task AddOrUpdateLocaleResourceAsync(IDictionary<string, string> resources, int? languageId = null);
         Task DeleteLocaleResourcesAsync(IList<string> resourceNames, int? languageId = null);
-        Task DeleteLocaleResourcesAsync(string resourceNamePrefix, int? languageId = null);
     }
 
     public partial class LocalizationService : ILocalizationService
@@ -165,12 +163,6 @@ namespace Nop.Services.Localization
         {
             var names = resourceNames.Select(name => name.Trim().ToLowerInvariant()).ToHashSet();
             await _resourceRepository.DeleteAsync(resource => names.Contains(resource.ResourceName) && (!languageId.HasValue || resource.LanguageId == languageId.Value));
-        }
-
-        public virtual async Task DeleteLocaleResourcesAsync(string resourceNamePrefix, int? languageId = null)
-        {
-            var prefix = resourceNamePrefix.Trim().ToLowerInvariant();
-            await _resourceRepository.DeleteAsync(resource => resource.ResourceName.StartsWith(prefix, StringComparison.Ordinal) && (!languageId.HasValue || resource.LanguageId == languageId.Value));
         }
 
         #endregion

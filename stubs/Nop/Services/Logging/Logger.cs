@@ -28,8 +28,6 @@ namespace Nop.Services.Logging
 {
     public partial interface ILogger
     {
-        Task<Log> InsertLogAsync(LogLevel logLevel, string shortMessage, string fullMessage = "", Customer customer = null);
-        Task InformationAsync(string message, Exception exception = null, Customer customer = null);
         Task WarningAsync(string message, Exception exception = null, Customer customer = null);
         Task ErrorAsync(string message, Exception exception = null, Customer customer = null);
     }
@@ -60,9 +58,6 @@ namespace Nop.Services.Logging
 
             return log;
         }
-
-        public virtual async Task InformationAsync(string message, Exception exception = null, Customer customer = null)
-            => await InsertLogAsync(LogLevel.Information, message, exception?.ToString() ?? string.Empty, customer);
 
         public virtual async Task WarningAsync(string message, Exception exception = null, Customer customer = null)
             => await InsertLogAsync(LogLevel.Warning, message, exception?.ToString() ?? string.Empty, customer);

@@ -21,7 +21,6 @@ namespace Nop.Core.Domain.Messages
         public string Body { get; set; }
         public int EmailAccountId { get; set; }
         public DateTime CreatedOnUtc { get; set; }
-        public DateTime? SentOnUtc { get; set; }
     }
 }
 

@@ -32,7 +32,6 @@ namespace Nop.Services.Orders
         Task UpdateOrderAsync(Order order);
         Task<OrderItem> GetOrderItemByIdAsync(int orderItemId);
         Task<IList<OrderItem>> GetOrderItemsAsync(int orderId);
-        Task InsertOrderItemAsync(OrderItem orderItem);
         Task<IList<OrderNote>> GetOrderNotesByOrderIdAsync(int orderId, bool? displayToCustomer = null);
         Task InsertOrderNoteAsync(OrderNote orderNote);
         /// <summary>Text of the note as shown to a person</summary>
@@ -93,8 +92,6 @@ namespace Nop.Services.Orders
             IList<OrderItem> items = _orderItemRepository.Table.Where(item => item.OrderId == orderId).OrderBy(item => item.Id).ToList();
             return Task.FromResult(items);
         }
-
-        public virtual async Task InsertOrderItemAsync(OrderItem orderItem) => await _orderItemRepository.InsertAsync(orderItem);
 
         public virtual Task<IList<OrderNote>> GetOrderNotesByOrderIdAsync(int orderId, bool? displayToCustomer = null)
         {

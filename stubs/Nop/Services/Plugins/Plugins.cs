@@ -11,8 +11,6 @@ public partial class PluginDescriptor
     public string Author { get; set; }
     public string Description { get; set; }
     public int DisplayOrder { get; set; }
-    public bool Installed { get; set; }
-    public Type PluginType { get; set; }
 }
 
 public partial interface IPlugin

@@ -30,7 +30,6 @@ public partial interface IPermissionService
 {
     /// <summary>Whether the current customer has the permission</summary>
     Task<bool> AuthorizeAsync(string permissionSystemName);
-    Task<bool> AuthorizeAsync(string permissionSystemName, Customer customer);
 }
 
 public partial class PermissionService : IPermissionService

@@ -17,7 +17,6 @@ namespace Nop.Services.Shipping
 {
     public partial interface IShipmentService
     {
-        Task<Shipment> GetShipmentByIdAsync(int shipmentId);
         Task<IList<Shipment>> GetShipmentsByOrderIdAsync(int orderId, bool? shipped = null);
         Task InsertShipmentAsync(Shipment shipment);
         Task UpdateShipmentAsync(Shipment shipment);
@@ -35,8 +34,6 @@ namespace Nop.Services.Shipping
             _shipmentRepository = shipmentRepository;
             _shipmentTrackers = shipmentTrackers;
         }
-
-        public virtual Task<Shipment> GetShipmentByIdAsync(int shipmentId) => _shipmentRepository.GetByIdAsync(shipmentId);
 
         public virtual Task<IList<Shipment>> GetShipmentsByOrderIdAsync(int orderId, bool? shipped = null)
         {
