@@ -106,6 +106,7 @@ public class GorgiasJobsTests(HostFixture host)
 
         var template = (JObject)typeof(GorgiasService).GetMethod("BuildWidgetTemplate", BindingFlags.Static | BindingFlags.NonPublic)!
             .Invoke(null, [store.Url + GorgiasDefaults.StorefrontWidgetApiRoute]);
+        Assert.Contains("{{this.order_total}}", template.ToString());
         var widget = await http.CreateWidgetAsync(connection, new() { IntegrationId = integration.Data.Id, Template = template });
         Assert.True(widget.Data?.Id > 0, widget.Error);
         stored = host.Gorgias.Widgets.Single(w => (long)w["id"] == widget.Data.Id);

@@ -81,6 +81,19 @@ public class PagesTests(HostFixture host)
         Assert.Contains(settings.SidebarToken, html);
         Assert.Contains("<td>Demo store</td><td>http://localhost/gorgias/sidebar</td><td>http://localhost/</td>", html);
         Assert.Contains(Refusal, html);
+        //the curl example sends a whole JSON body; a localized action URL template takes the URL in its placeholder
+        Assert.NotNull(JsonNode.Parse(Regex.Match(html, "-d '(.*?)'", RegexOptions.Singleline).Groups[1].Value));
+        await Scope(sp => sp.GetRequiredService<ILocalizationService>().AddOrUpdateLocaleResourceAsync(
+            new Dictionary<string, string> { ["Plugins.MelveVo.Gorgias.ActionsUrlTmpl"] = "POST {0}" }));
+        try
+        {
+            Assert.Contains("<code>POST http://localhost/gorgias/actions/cancel-order</code>", await PageAsync(client, Cfg));
+        }
+        finally
+        {
+            await Scope(sp => sp.GetRequiredService<ILocalizationService>().AddOrUpdateLocaleResourceAsync(
+                new Dictionary<string, string> { ["Plugins.MelveVo.Gorgias.ActionsUrlTmpl"] = "{0}" }));
+        }
 
         html = await ConfigurePostAsync(client, ("save", ""), ("SidebarOrdersCount", "9"), ("OrderQuestionSubjectTemplate", ""));
         Assert.Contains("The settings were saved.", html);
@@ -136,6 +149,9 @@ public class PagesTests(HostFixture host)
         html = await ConfigurePostAsync(client, ("regenerateactionstoken", ""));
         Assert.NotEqual(actions, Value(html, "ActionsToken"));
         Assert.Equal(sidebar, Value(html, "SidebarToken"));
+
+        //the helper behind the buttons is no action of its own
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync(Conf + "RegenerateToken?storeScope=0&actions=false")).StatusCode);
     }
 
     [Fact]
@@ -144,7 +160,7 @@ public class PagesTests(HostFixture host)
         await host.SaveSettingsAsync(s => s.SidebarOrdersCount = 5);
         var client = Client();
         var html = await PageAsync(client, Cfg);
-        var json = await JsonAsync(client, Conf + "TestSidebar", html, ("email", " Jane.Doe@example.com "));
+        var json = await JsonAsync(client, Conf + "TestSidebar", html, ("email", " Jane.Doe@example.com (Primary)"));
         Assert.True((bool)json["success"]);
         Assert.StartsWith("Status 200 in", (string)json["message"]);
         Assert.Matches("(?s)jane.doe@example.com.*1001", (string)json["json"]);
@@ -253,16 +269,16 @@ public class PagesTests(HostFixture host)
     [Fact]
     public async Task AskAboutOrderPageStopsAtTheLicenceRefusal()
     {
-        //questions off: back to the homepage; another customer's order: the sign-in challenge
+        //questions off: back to the order's details; another customer's order: the sign-in challenge
         await host.SaveSettingsAsync(s => { s.Enabled = true; s.OrderQuestionEnabled = false; host.Connect(s); });
         var client = Client();
-        Assert.Equal("/?orderId=1", await GoAsync(client.GetAsync(Ask)));
+        Assert.Equal("/orderdetails/1", await GoAsync(client.GetAsync(Ask)));
         Assert.Contains("/Account/Login", await GoAsync(client.GetAsync("/gorgias/ask-about-order/3")));
 
         //questions on: the licence check refuses the page as well, and no ticket is created
         await host.SaveSettingsAsync(s => s.OrderQuestionEnabled = true);
         var tickets = host.Gorgias.Tickets.Count;
-        Assert.Equal("/?orderId=1", await GoAsync(client.GetAsync(Ask)));
+        Assert.Equal("/orderdetails/1", await GoAsync(client.GetAsync(Ask)));
         Assert.Equal(tickets, host.Gorgias.Tickets.Count);
     }
 

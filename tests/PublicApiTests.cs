@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Net.Http.Headers;
 using System.Text;
 using MelveVo.Plugin.Misc.Gorgias;
@@ -284,6 +285,11 @@ public class PublicApiTests(HostFixture host)
             Refused(await ExecuteAsync(A.PartialRefund, c, Request(partial, 20m)), 200, "only $15.00 is refundable");
             Refused(await ExecuteAsync(A.PartialRefund, c, Request(partial)), 200, "A positive refund amount is required.");
             Assert.Equal(10m, partial.RefundedAmount);
+
+            //the amount as the endpoint reads it: a dot or a comma as thousands separator
+            decimal? Amount(string text) => (decimal?)typeof(MelveVo.Plugin.Misc.Gorgias.Controllers.GorgiasApiController)
+                .GetMethod("ParseDecimal", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, [text]);
+            Assert.Equal((1234.56m, 1234m, 5m), (Amount("1.234,56"), Amount("1,234"), Amount("5,00")));
         }
         finally
         {

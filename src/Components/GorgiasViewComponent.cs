@@ -272,6 +272,8 @@ namespace MelveVo.Plugin.Misc.Gorgias.Components
             {
                 if (settings.showDebugInfo)
                     await _zendatraLogger.LogMessageAsync($"Failed to render the Gorgias customer card for #{customer.Id}: {exception.Message}");
+                else
+                    await _logger.ErrorAsync($"Failed to render the Gorgias customer card for #{customer.Id}: {exception.Message}", exception);
 
                 return Content(string.Empty);
             }
@@ -336,6 +338,8 @@ namespace MelveVo.Plugin.Misc.Gorgias.Components
             {
                 if (settings.showDebugInfo)
                     await _zendatraLogger.LogMessageAsync($"Failed to render the Gorgias order card for #{order.Id}: {exception.Message}");
+                else
+                    await _logger.ErrorAsync($"Failed to render the Gorgias order card for #{order.Id}: {exception.Message}", exception);
 
                 return Content(string.Empty);
             }

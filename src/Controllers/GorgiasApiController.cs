@@ -328,9 +328,12 @@ namespace MelveVo.Plugin.Misc.Gorgias.Controllers
 
             var normalized = value.Trim();
 
-            // Accept comma as decimal separator (e.g. "5,00") when there is no dot in the value.
-            if (!normalized.Contains('.'))
-                normalized = normalized.Replace(',', '.');
+            // The separator that comes last is the decimal one ("1.234,56", "1,234.56"); a lone comma is a decimal
+            // separator ("5,00") unless it repeats or three digits follow it ("1,234,567", "1,234").
+            var lastComma = normalized.LastIndexOf(',');
+            var lastDot = normalized.LastIndexOf('.');
+            if (lastComma > lastDot && (lastDot >= 0 || (normalized.IndexOf(',') == lastComma && normalized[(lastComma + 1)..].Count(char.IsDigit) != 3)))
+                normalized = normalized.Replace(".", string.Empty).Replace(',', '.');
 
             normalized = new string(normalized.Where(c => char.IsDigit(c) || c == '.' || c == '-').ToArray());
 

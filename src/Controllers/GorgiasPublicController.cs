@@ -76,7 +76,7 @@ public class GorgiasPublicController : BasePublicController
 
         if (order is null)
         {
-            return RedirectToRoute("Homepage", new { orderId = orderId });
+            return RedirectToRoute("OrderDetails", new { orderId = orderId });
         }
 
         var customer = await _workContext.GetCurrentCustomerAsync();

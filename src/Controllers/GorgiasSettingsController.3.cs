@@ -17,6 +17,7 @@ namespace MelveVo.Plugin.Misc.Gorgias.Controllers
 {
     public partial class GorgiasSettingsController : BaseAdminController
     {
+        [NonAction]
         public virtual async Task<ConfigurationModel> PrepareConfigurationModelAsync(int storeScope)
         {
             var settings = await _settingService.LoadSettingAsync<GorgiasSettings>(storeScope);

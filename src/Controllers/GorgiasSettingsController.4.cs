@@ -17,6 +17,7 @@ namespace MelveVo.Plugin.Misc.Gorgias.Controllers;
 /// </summary>
 public partial class GorgiasSettingsController : BaseAdminController
 {
+    [NonAction]
     public async Task RegenerateTokenAsync(int storeScope, bool actions)
     {
         var settings = await _settingService.LoadSettingAsync<GorgiasSettings>(storeScope);

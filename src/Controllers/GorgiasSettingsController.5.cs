@@ -17,6 +17,7 @@ namespace MelveVo.Plugin.Misc.Gorgias.Controllers;
 
 public partial class GorgiasSettingsController : BaseAdminController
 {
+    [NonAction]
     public async Task<bool> SaveAsync(int storeScope, ConfigurationModel model)
     {
         var settings = await _settingService.LoadSettingAsync<GorgiasSettings>(storeScope);

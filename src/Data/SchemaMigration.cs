@@ -51,6 +51,9 @@ namespace MelveVo.Plugin.Misc.Gorgias.Data
         {
             if (Schema.Table(LogTable).Exists())
                 Delete.Table(LogTable);
+
+            if (Schema.Table(CustomerSyncTable).Exists())
+                Delete.Table(CustomerSyncTable);
         }
     }
 }

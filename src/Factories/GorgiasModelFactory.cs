@@ -112,8 +112,8 @@ public class GorgiasModelFactory(IDateTimeHelper dateTimeHelper,
             return new ActionButtonRowModel
             {
                 Label = await localizationService.GetResourceAsync("Plugins.MelveVo.Gorgias.Actions" + labelResource),
-                Url = urlText.Replace("0", storeUrl + path),
-                Params = paramsText.Replace("0", extraParams),
+                Url = urlText.Replace("{0}", storeUrl + path),
+                Params = paramsText.Replace("{0}", extraParams),
                 IsAllowed = allowed
             };
         }
@@ -139,6 +139,7 @@ public class GorgiasModelFactory(IDateTimeHelper dateTimeHelper,
                "  -d '\n" +
                "    {\n" +
                $"        \"http\": {{ \"url\": \"{row.Token}: {row.StoreUrl}{GorgiasDefaults.SidebarPath}\" }}\n" +
+               "    }\n" +
                "    '";
     }
 

@@ -54,7 +54,7 @@ public class ZENDATRALogger
                 return;
             }
 
-            message = string.Format("[{0}] {1}{2}", DateTime.Now.ToString("yyyy/MM/dd hh:mm:ss"), Environment.NewLine, message);
+            message = string.Format("[{0}] {1}{2}", DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss"), Environment.NewLine, message);
 
             await _logLock.WaitAsync();
             try

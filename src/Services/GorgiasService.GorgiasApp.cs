@@ -32,7 +32,7 @@ public partial class GorgiasService
                     {
                         TextNode("Order number", "{{this.order_number}}"),
                         TextNode("Submitted at", "{{this.order_completed_at}}"),
-                        TextNode("Total", "{{ent.0.context.data.order_total}}")
+                        TextNode("Total", "{{this.order_total}}")
                     }
                 }
             }

@@ -138,13 +138,13 @@ public class GorgiasSidebarService : IGorgiasSidebarService
 		=> GorgiasHttpClient.GetHash(NormalizeEmail(email)).Substring(0, 32);
     public static string NormalizeEmail(string email)
     {
-        var normalized = (email ?? string.Empty).Trim().Trim('"', '\'', '<', '>').Trim();
+        var normalized = (email ?? string.Empty).Replace(" (Primary)", string.Empty).Trim().Trim('"', '\'', '<', '>').Trim();
         if (normalized.StartsWith("mailto:", StringComparison.InvariantCultureIgnoreCase))
             normalized = normalized[7..];
         // Mail providers may convert an unescaped plus sign into a space in a webhook query string.
         if (normalized.Contains(' ') && !normalized.Contains('+'))
             normalized = normalized.Replace(' ', '+');
-        return normalized.Replace(" (Primary)", string.Empty).ToLowerInvariant();
+        return normalized.ToLowerInvariant();
     }
 
     protected string FormatDate(DateTime? utcDate)
@@ -392,7 +392,7 @@ public class GorgiasSidebarService : IGorgiasSidebarService
             PaidOn = FormatDate(order.PaidDateUtc),
             ShippingMethod = order.ShippingMethod ?? string.Empty,
             AdminUrl = $"{storeUrl}Admin/Order/Edit/{order.Id}",
-            CustomerUrl = $"{storeUrl}Admin/Order/Edit/Guid/{order.Id}"
+            CustomerUrl = $"{storeUrl}orderdetails/{order.Id}"
         };
 
         var paymentMethodSystemName = order.PaymentMethodSystemName ?? string.Empty;
