@@ -51,7 +51,7 @@ public class GorgiasPublicController : BasePublicController
 
     #region Methods
 
-    private async Task<(Order order, GorgiasSettings settings, bool accessDenied)> CanShowAskAboutOrderAsync(int orderId)
+    private async Task<(Order order, GorgiasSettings settings, bool hasAccess)> CanShowAskAboutOrderAsync(int orderId)
     {
         var order = await _orderService.GetOrderByIdAsync(orderId);
         var customer = await _workContext.GetCurrentCustomerAsync();
@@ -70,8 +70,8 @@ public class GorgiasPublicController : BasePublicController
 
     public async Task<IActionResult> AskAboutOrder(int orderId)
     {
-        var (order, settings, accessDenied) = await CanShowAskAboutOrderAsync(orderId);
-        if (!accessDenied)
+        var (order, settings, hasAccess) = await CanShowAskAboutOrderAsync(orderId);
+        if (!hasAccess)
             return Challenge();
 
         if (order is null)
@@ -88,7 +88,7 @@ public class GorgiasPublicController : BasePublicController
             DisplayCaptcha = _captchaSettings.Enabled && _captchaSettings.ShowOnContactUsPage
         };
 
-        return View(GorgiasDefaults.GetViewPath(".Public.Checkout.AskAboutOrder"), model);
+        return View(GorgiasDefaults.GetViewPath("MelveVo.Gorgias/Public/AskAboutOrder"), model);
     }
 
     [HttpPost]
@@ -96,8 +96,8 @@ public class GorgiasPublicController : BasePublicController
     [ValidateCaptcha]
     public async Task<IActionResult> AskAboutOrderSend(int orderId, AskAboutOrderModel model, bool captchaValid)
     {
-        var (order, settings, accessDenied) = await CanShowAskAboutOrderAsync(orderId);
-        if (!accessDenied)
+        var (order, settings, hasAccess) = await CanShowAskAboutOrderAsync(orderId);
+        if (!hasAccess)
             return Challenge();
 
         if (order is null)
@@ -122,30 +122,30 @@ public class GorgiasPublicController : BasePublicController
         {
             ModelState.AddModelError("Message", await _localizationService.GetResourceAsync("DirectMessage.AskQuestionOnOrder.EmptyErrorMessage"));
         }
-        else if (message.Length < 10 || message.Length > 4000)
+        else if (message.Length < GorgiasDefaults.MinQuestionLength || message.Length > GorgiasDefaults.MaxQuestionLength)
         {
             ModelState.AddModelError("Message", await _localizationService.GetResourceAsync("DirectMessage.AskQuestionOnOrder.MessageLengthErrorMessage"));
         }
 
         if (!ModelState.IsValid)
         {
-            return View(GorgiasDefaults.GetViewPath(".Public.Checkout.AskAboutOrder"), model);
+            return View(GorgiasDefaults.GetViewPath("MelveVo.Gorgias/Public/AskAboutOrder"), model);
         }
 
         var subject = string.IsNullOrWhiteSpace(model.Subject)
             ? await _gorgiasService.GetOrderQuestionSubjectAsync(settings, order, customer, store)
-            : CommonHelper.EnsureMaximumLength(model.Subject.Trim(), 255);
+            : CommonHelper.EnsureMaximumLength(model.Subject.Trim(), GorgiasDefaults.MaxSubjectLength);
         var (ticketId, error, _) = await _gorgiasService.CreateOrderQuestionTicketAsync(order, customer, subject, message, store);
         if (!string.IsNullOrEmpty(error))
         {
             ModelState.AddModelError(string.Empty, await _localizationService.GetResourceAsync("DirectMessage.AskQuestionOnOrder.CreateTicketErrorMessage"));
-            return View(GorgiasDefaults.GetViewPath(".Public.Checkout.AskAboutOrder"), model);
+            return View(GorgiasDefaults.GetViewPath("MelveVo.Gorgias/Public/AskAboutOrder"), model);
         }
 
         if (!ticketId.HasValue)
         {
             ModelState.AddModelError(string.Empty, await _localizationService.GetResourceAsync("DirectMessage.AskQuestionOnOrder.EmptyResponseErrorMessage"));
-            return View(GorgiasDefaults.GetViewPath(".Public.Checkout.AskAboutOrder"), model);
+            return View(GorgiasDefaults.GetViewPath("MelveVo.Gorgias/Public/AskAboutOrder"), model);
         }
 
         model.SuccessfullySent = true;
@@ -153,7 +153,7 @@ public class GorgiasPublicController : BasePublicController
             await _localizationService.GetResourceAsync("DirectMessage.AskQuestionOnOrder.SuccessfullySentWithELink"),
             ticketId.Value, customer.Email);
 
-        return View(GorgiasDefaults.GetViewPath(".Public.Checkout.AskAboutOrder"), model);
+        return View(GorgiasDefaults.GetViewPath("MelveVo.Gorgias/Public/AskAboutOrder"), model);
     }
 
     #endregion
