@@ -12,7 +12,7 @@ namespace MelveVo.Plugin.Misc.Gorgias
         public const string SystemName = "MelveVo.Misc.Gorgias";
 
         // Admin page of the plugin settings.
-        public const string ConfigurationRouteName = "Admin/GorgiasSettings/Configure";
+        public const string ConfigurationPath = "Admin/GorgiasSettings/Configure";
 
         public static class ViewPaths
         {
@@ -62,7 +62,7 @@ namespace MelveVo.Plugin.Misc.Gorgias
         public const string InternalNoteVia = "api";
 
         // The widget's header link: the store's admin order list.
-        public const string StorefrontWidgetApiRoute = "Admin/Order/List";
+        public const string AdminOrderListPath = "Admin/Order/List";
 
         #endregion
 
@@ -82,19 +82,19 @@ namespace MelveVo.Plugin.Misc.Gorgias
         public const string TokenHeaderName = "X-Gorgias-Token";
 
         // The HTTP integration sends the sidebar token in the header the endpoints read.
-        public const string SidebarSignatureHeader = TokenHeaderName;
+        public const string SidebarTokenHeader = TokenHeaderName;
 
         public const string SecretMask = "****";
 
         // Hints appended to API errors.
-        public const string CloudRestrictionHint = " Check the API username and key (Gorgias: Settings > REST API).";
+        public const string CredentialsHint = " Check the API username and key (Gorgias: Settings > REST API).";
         public const string AgentScopeHint = " The Gorgias user of the API key is not allowed to do this.";
-        public const string DeadlockHint = " The Gorgias rate limit was reached; the request is retried later.";
+        public const string RateLimitHint = " The Gorgias rate limit was reached; the request is retried later.";
         public const string NoCredentialsError = "Gorgias API credentials are not configured.";
 
         // Endpoint statuses answered to Gorgias.
         public const string Unauthorized = "unauthorized";
-        public const string PluginUninstalled = "disabled";
+        public const string IntegrationDisabled = "disabled";
         public const string InvalidLicense = "invalid-license";
 
         public const int HttpIntegrationTimeoutSeconds = 5;
@@ -108,7 +108,7 @@ namespace MelveVo.Plugin.Misc.Gorgias
         // Return requests resolved against the cached order detail.
         public const int SidebarReturnRequestsCount = 10;
 
-        // Maximum other customers with the same email that appear in `orders_stat`.
+        // Maximum customer accounts with the same email that the sidebar looks at.
         public const int SidebarMaxCustomers = 20;
 
         public const int MaxLoggedSidebarLength = 20000;
@@ -129,7 +129,7 @@ namespace MelveVo.Plugin.Misc.Gorgias
 
         #endregion
 
-        #region Verification
+        #region Routes
 
         // Public route Gorgias calls while testing the connection: GET https://{site}/{PingPath}
         public const string PingRouteName = "MelveVo.Gorgias.Ping";

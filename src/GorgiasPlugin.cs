@@ -54,7 +54,7 @@ namespace MelveVo.Plugin.Misc.Gorgias
         public override string GetConfigurationPageUrl()
         {
             //usually this line of code constructs the URL to the default configure page for your plugin.
-            return $"{_webHelper.GetStoreLocation()}{GorgiasDefaults.ConfigurationRouteName}";
+            return $"{_webHelper.GetStoreLocation()}{GorgiasDefaults.ConfigurationPath}";
         }
 
         /// <summary>
@@ -73,7 +73,7 @@ namespace MelveVo.Plugin.Misc.Gorgias
         }
 
         /// <summary>
-        /// Gets a type of a view component for displaying plugin in public store ("GorgiasViewComponent").
+        /// Gets a type of a view component for displaying plugin in public store and on the admin customer and order pages ("GorgiasViewComponent").
         /// </summary>
         /// <param name="widgetZone">Name of the widget zone.</param>
         /// <returns>View component type.</returns>
@@ -178,7 +178,7 @@ namespace MelveVo.Plugin.Misc.Gorgias
             };
             await _settingService.SaveSettingAsync(settings);
 
-            // plugin should be visible in widgets list
+            // activate the widget
             if (!_widgetSettings.ActiveWidgetSystemNames.Contains(PluginDescriptor.SystemName))
             {
                 _widgetSettings.ActiveWidgetSystemNames.Add(PluginDescriptor.SystemName);
@@ -215,9 +215,9 @@ namespace MelveVo.Plugin.Misc.Gorgias
 
             #region Uninstall widget, component and scheduled task
             // scheduled task
-            var checkoutOrdersTask = await _scheduleTaskService.GetTaskByTypeAsync(GorgiasDefaults.TaskType);
-            if (checkoutOrdersTask is not null)
-                await _scheduleTaskService.DeleteTaskAsync(checkoutOrdersTask);
+            var existingTask = await _scheduleTaskService.GetTaskByTypeAsync(GorgiasDefaults.TaskType);
+            if (existingTask is not null)
+                await _scheduleTaskService.DeleteTaskAsync(existingTask);
             
             // widget system name
             if (_widgetSettings.ActiveWidgetSystemNames.Contains(PluginDescriptor.SystemName))
@@ -246,7 +246,7 @@ namespace MelveVo.Plugin.Misc.Gorgias
         {
             #region Update locale resources and settings
 
-            var settingService = Nop.Core.Infrastructure.EngineContext.Current.Resolve<ISettingService>();
+            var settingService = EngineContext.Current.Resolve<ISettingService>();
             var settings = await settingService.LoadSettingAsync<GorgiasSettings>();
             var needsUpgrade = (settings?.Version ?? 0) < 100;
             await Logger.InstallLocaleResources.UpdateAsync(needsUpgrade);

@@ -96,7 +96,7 @@ public class GorgiasJobsTests(HostFixture host)
         var settings = await ConnectAsync(s => s.SidebarToken = GorgiasDefaults.GenerateToken());
         var (service, store, http) = await host.InScopeAsync(async sp => (Get<IGorgiasService>(sp), await StoreAsync(sp), Get<GorgiasHttpClient>(sp)));
         var connection = service.CreateConnection(settings, 1);
-        var (header, token) = (GorgiasDefaults.SidebarSignatureHeader, settings.SidebarToken);
+        var (header, token) = (GorgiasDefaults.SidebarTokenHeader, settings.SidebarToken);
         var integration = await http.CreateHttpIntegrationAsync(connection,
             new() { Http = new() { Url = service.GetEndpointUrl(store, GorgiasDefaults.SidebarPath), Method = "POST", Headers = new() { [header] = token } } }, token);
         Assert.True(integration.Data?.Id > 0, integration.Error);
@@ -105,7 +105,7 @@ public class GorgiasJobsTests(HostFixture host)
         Assert.Equal((store.Url + "gorgias/sidebar", token), ((string)stored["http"]["url"], (string)stored["http"]["headers"][header]));
 
         var template = (JObject)typeof(GorgiasService).GetMethod("BuildWidgetTemplate", BindingFlags.Static | BindingFlags.NonPublic)!
-            .Invoke(null, [store.Url + GorgiasDefaults.StorefrontWidgetApiRoute]);
+            .Invoke(null, [store.Url + GorgiasDefaults.AdminOrderListPath]);
         Assert.Contains("{{this.order_total}}", template.ToString());
         var widget = await http.CreateWidgetAsync(connection, new() { IntegrationId = integration.Data.Id, Template = template });
         Assert.True(widget.Data?.Id > 0, widget.Error);

@@ -130,11 +130,11 @@ public class PublicApiTests(HostFixture host)
 
             //an endpoint switched off answers "disabled" (ping still passes), the plugin switched off stops all
             await host.SaveSettingsAsync(s => s.SidebarEnabled = s.ActionsEnabled = false);
-            await Answers(sidebar, SidebarToken, 200, "status", GorgiasDefaults.PluginUninstalled);
+            await Answers(sidebar, SidebarToken, 200, "status", GorgiasDefaults.IntegrationDisabled);
             await Answers(Ping, SidebarToken, 200, "status", GorgiasDefaults.InvalidLicense);
             await Answers(Cancel, ActionsToken, 403, "message", "Actions are disabled", content: Form());
             await host.SaveSettingsAsync(s => { s.Enabled = false; s.SidebarEnabled = s.ActionsEnabled = true; });
-            await Answers(Ping, ActionsToken, 200, "status", GorgiasDefaults.PluginUninstalled);
+            await Answers(Ping, ActionsToken, 200, "status", GorgiasDefaults.IntegrationDisabled);
             await Answers(Cancel, ActionsToken, 403, "message", "Actions are disabled", content: Json());
         }
         finally

@@ -156,7 +156,7 @@ namespace MelveVo.Plugin.Misc.Gorgias.Services
             if (!settings.Enabled ||
                 (actions ? !settings.ActionsEnabled : !settings.SidebarEnabled && !acceptAnyToken))
             {
-                context.Status = GorgiasDefaults.PluginUninstalled;
+                context.Status = GorgiasDefaults.IntegrationDisabled;
                 context.Message = actions ? "Actions are disabled" : "Integration is disabled";
                 context.StatusCode = actions ? StatusCodes.Status403Forbidden : StatusCodes.Status200OK;
 

@@ -160,7 +160,7 @@ public class GorgiasHttpClient
     }
 
     /// <summary>
-    /// Logs a single request made as part of a batch execution
+    /// Logs one API request attempt when debug logging is on
     /// </summary>
     protected async Task LogRequestAsync<TResult>(GorgiasResponse<TResult> result, int attempt, GorgiasConnection connection)
     {
@@ -190,7 +190,7 @@ public class GorgiasHttpClient
 
             case HttpStatusCode.Unauthorized:
                 result.IsAuthorizationError = true;
-                result.Error = $"{result.Error}{GorgiasDefaults.CloudRestrictionHint}";
+                result.Error = $"{result.Error}{GorgiasDefaults.CredentialsHint}";
                 return false;
 
             case HttpStatusCode.Forbidden:
@@ -346,7 +346,7 @@ public class GorgiasHttpClient
             if (json != null)
                 request.Content = new StringContent(json, Encoding.UTF8, GorgiasDefaults.JsonMediaType);
 
-            using var requestTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+            using var requestTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(GorgiasDefaults.RequestTimeoutSeconds));
 
             HttpResponseMessage response = null;
             var retry = false;
@@ -407,13 +407,13 @@ public class GorgiasHttpClient
 
             response?.Dispose();
 
-            if (!retry || attempt >= 4 || delay > GorgiasDefaults.MaxRetryDelay)
+            if (!retry || attempt >= GorgiasDefaults.MaxAttemptsPerRequest || delay > GorgiasDefaults.MaxRetryDelay)
             {
                 if (result.StatusCode == (int)HttpStatusCode.TooManyRequests)
                 {
                     result.IsRateLimited = true;
                     result.RetryAtUtc = DateTime.UtcNow.Add(delay > TimeSpan.Zero ? delay : TimeSpan.FromMinutes(1));
-                    result.Error = $"{result.Error}{GorgiasDefaults.DeadlockHint}";
+                    result.Error = $"{result.Error}{GorgiasDefaults.RateLimitHint}";
                 }
 
                 return result;
@@ -481,12 +481,12 @@ public class GorgiasHttpClient
         if (!response.IsNotFound)
             return response;
 
-        var profile = await SendAsync<JToken>(connection, HttpMethod.Get, GorgiasDefaults.CustomersPath, new List<KeyValuePair<string, string>>
+        var probe = await SendAsync<JToken>(connection, HttpMethod.Get, GorgiasDefaults.CustomersPath, new List<KeyValuePair<string, string>>
         {
             new(QueryProperty.Limit, GorgiasDefaults.ProbeLimit.ToString(CultureInfo.InvariantCulture))
         });
 
-        return CopyResponse(profile, profile.IsSuccess ? new GorgiasAccount { Domain = connection.Subdomain } : null);
+        return CopyResponse(probe, probe.IsSuccess ? new GorgiasAccount { Domain = connection.Subdomain } : null);
     }
 
     /// <summary>

@@ -64,11 +64,11 @@ public partial class GorgiasService : IGorgiasService
             Description = "Nopcommerce Integration created by Gorgias plugin for Nopcommerce. Do not remove, renamed, edit, or change settings.",
             Http = new GorgiasHttpIntegration
             {
-                Url = $"{GetEndpointUrl(store, GorgiasDefaults.SidebarPath)}",
+                Url = GetEndpointUrl(store, GorgiasDefaults.SidebarPath),
                 Method = Method,
                 Headers = new Dictionary<string, string>
                     {
-                        { GorgiasDefaults.SidebarSignatureHeader, settings.SidebarToken }
+                        { GorgiasDefaults.SidebarTokenHeader, settings.SidebarToken }
                     },
                 Triggers = new Dictionary<string, bool>
                     {
@@ -99,7 +99,7 @@ public partial class GorgiasService : IGorgiasService
         var widgetRequest = new GorgiasWidgetRequest
         {
             IntegrationId = integrationId,
-            Template = BuildWidgetTemplate(GetStoreUrl(store) + GorgiasDefaults.StorefrontWidgetApiRoute)
+            Template = BuildWidgetTemplate(GetStoreUrl(store) + GorgiasDefaults.AdminOrderListPath)
         };
 
         var widgetResponse = await _gorgiasHttpClient.CreateWidgetAsync(connection, widgetRequest);
