@@ -78,7 +78,7 @@ namespace MelveVo.Plugin.Misc.Gorgias.Components
 
         #endregion
 
-        #region Methods
+        #region Utilities
 
         /// <summary>
         /// Returns the licence message when the licence has expired; returns null otherwise.
@@ -226,15 +226,15 @@ namespace MelveVo.Plugin.Misc.Gorgias.Components
             if (customer == null)
                 return Content(string.Empty);
 
-            var logItem = await _customerSyncService.GetByCustomerIdAsync(customer.Id);
+            var syncRecord = await _customerSyncService.GetByCustomerIdAsync(customer.Id);
 
-            var storeId = logItem?.StoreId > 0 ? logItem.StoreId : await _customerSyncService.GetCustomerStoreIdAsync(customer);
+            var storeId = syncRecord?.StoreId > 0 ? syncRecord.StoreId : await _customerSyncService.GetCustomerStoreIdAsync(customer);
             var settings = await _settingService.LoadSettingAsync<GorgiasSettings>(storeId);
 
             try
             {
-                //there is nothing to show and customer sync is disabled
-                if (!settings.Enabled && logItem == null)
+                //there is nothing to show and the plugin is disabled
+                if (!settings.Enabled && syncRecord == null)
                     return Content(string.Empty);
 
                 var canViewLog = await _permissionService.AuthorizeAsync(GorgiasPermissionNames.ViewSyncLog);
@@ -244,7 +244,7 @@ namespace MelveVo.Plugin.Misc.Gorgias.Components
                 var model = new CustomerCardModel
                 {
                     CustomerId = customer.Id,
-                    HasRecord = logItem != null,
+                    HasRecord = syncRecord != null,
                     CanSync = canSync,
                     CanViewLog = canViewLog,
                     LogCount = logCount,
@@ -252,15 +252,15 @@ namespace MelveVo.Plugin.Misc.Gorgias.Components
                     LicenseMessage = await GetExpiredLicenseMessageAsync()
                 };
 
-                if (logItem != null)
+                if (syncRecord != null)
                 {
-                    model.StatusId = logItem.StatusId;
-                    model.Status = await _localizationService.GetLocalizedEnumAsync(logItem.Status);
-                    model.GorgiasCustomerId = logItem.GorgiasCustomerId;
-                    model.GorgiasCustomerUrl = GorgiasDefaults.GetCustomerUrl(settings.Subdomain, logItem.GorgiasCustomerId);
-                    model.SyncedOn = logItem.SyncedOnUtc.HasValue ? await _dateTimeHelper.ConvertToUserTimeAsync(logItem.SyncedOnUtc.Value, DateTimeKind.Utc) : null;
-                    model.NextAttemptOn = logItem.NextAttemptOnUtc.HasValue ? await _dateTimeHelper.ConvertToUserTimeAsync(logItem.NextAttemptOnUtc.Value, DateTimeKind.Utc) : null;
-                    model.LastError = logItem.LastError;
+                    model.StatusId = syncRecord.StatusId;
+                    model.Status = await _localizationService.GetLocalizedEnumAsync(syncRecord.Status);
+                    model.GorgiasCustomerId = syncRecord.GorgiasCustomerId;
+                    model.GorgiasCustomerUrl = GorgiasDefaults.GetCustomerUrl(settings.Subdomain, syncRecord.GorgiasCustomerId);
+                    model.SyncedOn = syncRecord.SyncedOnUtc.HasValue ? await _dateTimeHelper.ConvertToUserTimeAsync(syncRecord.SyncedOnUtc.Value, DateTimeKind.Utc) : null;
+                    model.NextAttemptOn = syncRecord.NextAttemptOnUtc.HasValue ? await _dateTimeHelper.ConvertToUserTimeAsync(syncRecord.NextAttemptOnUtc.Value, DateTimeKind.Utc) : null;
+                    model.LastError = syncRecord.LastError;
                 }
 
                 ViewBag.IsAdmin = await _genericAttributeService.GetAttributeAsync<bool>(

@@ -139,7 +139,7 @@ namespace MelveVo.Plugin.Misc.Gorgias.Controllers
                         GorgiasLogType.Sidebar,
                         GorgiasLogLevel.Success,
                         $"Built sidebar response for {email} ({response.Orders.Count} orders, {stopwatch.ElapsedMilliseconds} ms)." + (response.Truncated ? " (truncated)" : string.Empty),
-                        GorgiasHttpClient.Truncate(json, 20000),
+                        GorgiasHttpClient.Truncate(json, GorgiasDefaults.MaxLoggedSidebarLength),
                         response.Customer?.Id ?? 0);
                 }
                 else
@@ -290,25 +290,24 @@ namespace MelveVo.Plugin.Misc.Gorgias.Controllers
             return parameters;
         }
 
-        private static string? GetParameter(string key, ref GetParametersState state)
+        private static string? GetParameter(IDictionary<string, string> parameters, string key)
         {
-            return state.parameters.TryGetValue(key, out var value) ? value?.Trim() : null;
+            return parameters.TryGetValue(key, out var value) ? value?.Trim() : null;
         }
 
         private static GorgiasActionRequest BuildActionRequest(IDictionary<string, string> parameters)
         {
-            var state = new GetParametersState { parameters = parameters };
             return new GorgiasActionRequest
             {
-                OrderId = int.TryParse(GetParameter("orderId", ref state), NumberStyles.Integer, CultureInfo.InvariantCulture, out var orderId) ? orderId : 0,
-                OrderNumber = GetParameter("orderNumber", ref state),
-                Email = GetParameter("email", ref state),
-                Agent = GetParameter("agent", ref state),
-                TicketId = long.TryParse(GetParameter("ticketId", ref state), NumberStyles.Integer, CultureInfo.InvariantCulture, out var ticketId) && ticketId > 0 ? ticketId : null,
-                Amount = ParseDecimal(GetParameter("amount", ref state)),
+                OrderId = int.TryParse(GetParameter(parameters, "orderId"), NumberStyles.Integer, CultureInfo.InvariantCulture, out var orderId) ? orderId : 0,
+                OrderNumber = GetParameter(parameters, "orderNumber"),
+                Email = GetParameter(parameters, "email"),
+                Agent = GetParameter(parameters, "agent"),
+                TicketId = long.TryParse(GetParameter(parameters, "ticketId"), NumberStyles.Integer, CultureInfo.InvariantCulture, out var ticketId) && ticketId > 0 ? ticketId : null,
+                Amount = ParseDecimal(GetParameter(parameters, "amount")),
                 Note = parameters.TryGetValue("note", out var note) ? note : null,
-                DisplayToCustomer = ParseBoolean(GetParameter("displayToCustomer", ref state)) ?? false,
-                NotifyCustomer = ParseBoolean(GetParameter("notifyCustomer", ref state))
+                DisplayToCustomer = ParseBoolean(GetParameter(parameters, "displayToCustomer")) ?? false,
+                NotifyCustomer = ParseBoolean(GetParameter(parameters, "notifyCustomer"))
             };
         }
 
@@ -343,7 +342,7 @@ namespace MelveVo.Plugin.Misc.Gorgias.Controllers
                 CultureInfo.InvariantCulture,
                 out var result)
                 ? result
-                : (decimal?)null;
+                : null;
         }
 
         private IActionResult JsonContent(string content, int statusCode = StatusCodes.Status200OK)
@@ -352,7 +351,7 @@ namespace MelveVo.Plugin.Misc.Gorgias.Controllers
             return new ContentResult
             {
                 Content = content,
-                ContentType = "application/json",
+                ContentType = GorgiasDefaults.JsonContentType,
                 StatusCode = statusCode
             };
         }
@@ -360,11 +359,6 @@ namespace MelveVo.Plugin.Misc.Gorgias.Controllers
         private IActionResult Payload(object value, int statusCode = StatusCodes.Status200OK)
         {
             return JsonContent(GorgiasSidebarService.Serialize(value), statusCode);
-        }
-
-        private struct GetParametersState
-        {
-            public IDictionary<string, string> parameters;
         }
     }
 }

@@ -140,7 +140,7 @@ public class GorgiasCustomerSyncController : BaseAdminController
     }
 
     /// <summary>
-    /// Queues the selected customerIds for the next run (grid checkboxes).
+    /// Queues the selected sync records for the next run (grid checkboxes).
     /// </summary>
     [HttpPost]
     [CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
@@ -195,7 +195,7 @@ public class GorgiasCustomerSyncController : BaseAdminController
     {
         try
         {
-            //Manual run always syncs queued records, whichever mode is configured
+            //a manual run waits for a run already in progress instead of skipping
             var runResult = await _gorgiasService.SyncCustomersAsync(null, true);
 
             string text;

@@ -119,7 +119,7 @@ public class GorgiasLogController : BaseAdminController
         {
             return logItems.SelectAwait(async logItem =>
             {
-                var logModel = new GorgiasLogModel
+                return new GorgiasLogModel
                 {
                     Id = logItem.Id,
                     StoreName = stores.GetValueOrDefault(logItem.StoreId),
@@ -135,8 +135,6 @@ public class GorgiasLogController : BaseAdminController
                     Message = logItem.Message,
                     CreatedOn = await _dateTimeHelper.ConvertToUserTimeAsync(logItem.CreatedOnUtc, DateTimeKind.Utc)
                 };
-
-                return logModel;
             });
         });
 

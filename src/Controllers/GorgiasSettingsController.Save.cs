@@ -40,7 +40,7 @@ public partial class GorgiasSettingsController : BaseAdminController
             settings.ApiKey = model.ApiKey.Trim();
 
         settings.SidebarEnabled = model.SidebarEnabled;
-        settings.SidebarOrdersCount = Math.Clamp(model.SidebarOrdersCount, 1, 20);
+        settings.SidebarOrdersCount = Math.Clamp(model.SidebarOrdersCount, 1, GorgiasDefaults.SidebarMaxOrdersCount);
         settings.SidebarIncludeItems = model.SidebarIncludeItems;
         settings.SidebarIncludeShipments = model.SidebarIncludeShipments;
         settings.SidebarIncludeAddresses = model.SidebarIncludeAddresses;
@@ -70,13 +70,13 @@ public partial class GorgiasSettingsController : BaseAdminController
         settings.SyncOnOrderEvents = model.SyncOnOrderEvents;
         settings.SyncCustomerData = model.SyncCustomerData;
         settings.ExternalIdPrefix = CommonHelper.EnsureMaximumLength(model.ExternalIdPrefix?.Trim() ?? string.Empty, 50);
-        settings.SyncBatchSize = Math.Clamp(model.SyncBatchSize, 1, 500);
+        settings.SyncBatchSize = Math.Clamp(model.SyncBatchSize, 1, GorgiasDefaults.MaxSyncBatchSize);
         settings.MaxSyncAttempts = Math.Clamp(model.MaxSyncAttempts, 1, 100);
         settings.ChatEnabled = model.ChatEnabled;
         settings.ChatAppId = GorgiasModelFactory.NormalizeChatAppId(model.ChatAppId);
         settings.ChatInstallSnippet = model.ChatInstallSnippet?.Trim() ?? string.Empty;
         settings.ChatIdentifyCustomer = model.ChatIdentifyCustomer;
-        settings.ChatHiddenPages = NormalizeTrackedPageViews(model.ChatHiddenPages);
+        settings.ChatHiddenPages = NormalizeHiddenPages(model.ChatHiddenPages);
         settings.ChatRequireCookieConsent = model.ChatRequireCookieConsent;
         settings.OrderQuestionEnabled = model.OrderQuestionEnabled;
         settings.OrderQuestionTags = model.OrderQuestionTags?.Trim() ?? string.Empty;

@@ -83,7 +83,7 @@ public partial class GorgiasSettingsController : BaseAdminController
 		return Enum.IsDefined(typeof(T), value) ? (T)Enum.ToObject(typeof(T), value) : defaultValue;
 	}
 
-	private static string NormalizeTrackedPageViews(string value)
+	private static string NormalizeHiddenPages(string value)
 	{
 		return string.Join(Environment.NewLine, (value ?? string.Empty)
 			.Split(new[] { '\r', '\n' }, StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)
@@ -343,9 +343,9 @@ public partial class GorgiasSettingsController : BaseAdminController
 	[CheckPermission(StandardPermission.Configuration.MANAGE_SETTINGS)]
 	public async Task<IActionResult> GetLogFile()
 	{
-		var ba = await _zendatraLogger.ReadAllBytesAsync();
-		if (ba is not null)
-			return File(ba, "text/plain", _fileProvider.GetFileName(_zendatraLogger.GetLogFilePath()));
+		var logFileBytes = await _zendatraLogger.ReadAllBytesAsync();
+		if (logFileBytes is not null)
+			return File(logFileBytes, "text/plain", _fileProvider.GetFileName(_zendatraLogger.GetLogFilePath()));
 		return RedirectToConfigure();
 	}
 

@@ -3,7 +3,7 @@ namespace MelveVo.Plugin.Misc.Gorgias.Domain;
 public enum GorgiasSyncSource
 {
     /// <summary>
-    /// A new customer registered (also used by the admin bulk/selection queue actions).
+    /// A new customer registered.
     /// </summary>
     Registration = 10,
 
@@ -18,12 +18,12 @@ public enum GorgiasSyncSource
     OrderEvent = 30,
 
     /// <summary>
-    /// Explicitly triggered from the admin panel (Sync all, Start sync now, or Sync & Finish).
+    /// Explicitly triggered from the admin panel (Sync now, Queue selected).
     /// </summary>
     Admin = 40,
 
     /// <summary>
-    /// Scan Gorgias tickets for new customer emails and queue them (the plugin's "Scan for new tickets" action).
+    /// Queued by the "Queue all registered customers" action.
     /// </summary>
     Scan = 50,
 

@@ -71,7 +71,7 @@ public partial record GorgiasCustomerSyncSearchModel : BaseSearchModel
     public int? CustomerId { get; set; }
 
     /// <summary>
-    /// Gets or sets the value of a search store
+    /// Gets or sets the store whose registered customers are queued
     /// </summary>
     [NopResourceDisplayName("Admin.MelveVo.Plugin.Misc.Gorgias.Sync.Search.Store")]
     public int QueueAllStoreId { get; set; }

@@ -41,7 +41,7 @@ public class GorgiasCustomerSyncService : IGorgiasCustomerSyncService
         if (storeId > 0)
             record.StoreId = storeId;
 
-        record.Email = CommonHelper.EnsureMaximumLength(customer.Email?.Trim(), 255);
+        record.Email = CommonHelper.EnsureMaximumLength(customer.Email?.Trim(), GorgiasDefaults.MaxEmailLength);
     }
 
     public virtual async Task<GorgiasCustomerSync> GetByCustomerIdAsync(int customerId)
@@ -119,8 +119,8 @@ public class GorgiasCustomerSyncService : IGorgiasCustomerSyncService
 
     public virtual async Task<IList<GorgiasCustomerSync>> GetDueAsync(int storeId, DateTime utcNow, int batchSize)
     {
-        var queuedId = 10;
-        var failedId = 30;
+        var queuedId = (int)GorgiasSyncStatus.Queued;
+        var failedId = (int)GorgiasSyncStatus.Failed;
 
         return await _customerSyncRepository.Table
             .Where(x => x.StoreId == storeId)
@@ -147,7 +147,7 @@ public class GorgiasCustomerSyncService : IGorgiasCustomerSyncService
             StoreId = storeId,
             Status = initialStatus,
             LastSource = source,
-            Email = CommonHelper.EnsureMaximumLength(customer.Email?.Trim(), 255),
+            Email = CommonHelper.EnsureMaximumLength(customer.Email?.Trim(), GorgiasDefaults.MaxEmailLength),
             CreatedOnUtc = now,
             UpdatedOnUtc = now
         };
@@ -191,7 +191,7 @@ public class GorgiasCustomerSyncService : IGorgiasCustomerSyncService
         var alreadyQueued = 0;
 
         var pageIndex = 0;
-        const int pageSize = 500;
+        const int pageSize = GorgiasDefaults.QueueAllPageSize;
 
         while (true)
         {
@@ -247,7 +247,7 @@ public class GorgiasCustomerSyncService : IGorgiasCustomerSyncService
                             StoreId = resolvedStoreId,
                             Status = GorgiasSyncStatus.Queued,
                             LastSource = GorgiasSyncSource.Scan,
-                            Email = CommonHelper.EnsureMaximumLength(customer.Email.Trim(), 255),
+                            Email = CommonHelper.EnsureMaximumLength(customer.Email.Trim(), GorgiasDefaults.MaxEmailLength),
                             CreatedOnUtc = now,
                             UpdatedOnUtc = now
                         });

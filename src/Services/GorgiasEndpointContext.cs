@@ -1,4 +1,5 @@
 using MelveVo.Plugin.Misc.Gorgias.Domain;
+using Microsoft.AspNetCore.Http;
 using Nop.Core.Domain.Stores;
 
 namespace MelveVo.Plugin.Misc.Gorgias.Services
@@ -37,6 +38,6 @@ namespace MelveVo.Plugin.Misc.Gorgias.Services
         /// <summary>
         /// HTTP-код ответа при отказе (по умолчанию 200)
         /// </summary>
-        public int StatusCode { get; set; } = 200;
+        public int StatusCode { get; set; } = StatusCodes.Status200OK;
     }
 }

@@ -46,7 +46,7 @@ public class GorgiasLogService : IGorgiasLogService
             LogLevel = logLevel,
             CustomerId = customerId,
             OrderId = orderId,
-            AgentEmail = CommonHelper.EnsureMaximumLength(agentEmail, 255),
+            AgentEmail = CommonHelper.EnsureMaximumLength(agentEmail, GorgiasDefaults.MaxEmailLength),
             Message = CommonHelper.EnsureMaximumLength(message, 4000),
             Details = CommonHelper.EnsureMaximumLength(details, GorgiasDefaults.MaxLoggedDetailsLength),
             CreatedOnUtc = DateTime.UtcNow

@@ -193,9 +193,7 @@ public class GorgiasOrderActionService : IGorgiasOrderActionService
                     return (true, $"{await FormatAsync(order, amount)} on order #{number} was marked as refunded (offline).");
                 }
 
-                var formatted = await FormatAsync(order, amount);
-
-                return (false, $"{formatted} on order #{number} cannot be refunded: only {await FormatAsync(order, Math.Max(0m, remaining))} is refundable.");
+                return (false, $"{await FormatAsync(order, amount)} on order #{number} cannot be refunded: only {await FormatAsync(order, Math.Max(0m, remaining))} is refundable.");
 
             case GorgiasOrderAction.ResendOrderConfirmation:
                 var queued = await _workflowMessageService.SendOrderPlacedCustomerNotificationAsync(order, order.CustomerLanguageId);

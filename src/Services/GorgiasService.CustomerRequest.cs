@@ -34,7 +34,7 @@ public partial class GorgiasService : IGorgiasService
     /// <param name="store">Store</param>
     /// <param name="isRegistered">Whether the customer is registered</param>
     /// <returns>A task that represents the asynchronous operation; the task result contains the customer request and the custom data</returns>
-    public async Task<(GorgiasCustomerRequest customerRequest, Dictionary<string, object> customData)> SyncCustomerAsync(
+    public async Task<(GorgiasCustomerRequest customerRequest, Dictionary<string, object> customData)> GetCustomerRequestAsync(
         Customer customer,
         GorgiasSettings settings,
         Store store,
@@ -86,7 +86,7 @@ public partial class GorgiasService : IGorgiasService
         {
             Email = email,
             Name = string.IsNullOrWhiteSpace(fullName) ? email : fullName,
-            ExternalId = CommonHelper.EnsureMaximumLength($"{settings.ExternalIdPrefix?.Trim()}{customer.Id}", 100),
+            ExternalId = CommonHelper.EnsureMaximumLength($"{settings.ExternalIdPrefix?.Trim()}{customer.Id}", GorgiasDefaults.MaxExternalIdLength),
             Language = languageCode,
             Timezone = timezone,
             Channels = channels

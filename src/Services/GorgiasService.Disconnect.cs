@@ -12,9 +12,9 @@ public partial class GorgiasService : IGorgiasService
     public async Task<(bool Success, string Error)> DisconnectAsync(int storeScope)
     {
         var settings = await _settingService.LoadSettingAsync<GorgiasSettings>(storeScope);
-        var apiKey = await GetSettingStoreAsync(settings, x => x.ApiKey, storeScope);
+        var apiKeyStoreId = await GetSettingStoreAsync(settings, x => x.ApiKey, storeScope);
 
-        if (storeScope > 0 && apiKey == 0)
+        if (storeScope > 0 && apiKeyStoreId == 0)
             return (false, "This plugin requires encrypting the API key (Admin → Configuration → Settings → Security). Please enable 'Encrypt sensitive data' in the admin settings, or configure the plugin at the Default scope (0) which does not require encryption.");
 
         if (storeScope == 0)

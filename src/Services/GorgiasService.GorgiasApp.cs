@@ -148,6 +148,6 @@ public partial class GorgiasService
                 .Replace(GorgiasDefaults.OrderQuestionSubjectVariableStoreName, store?.Name ?? string.Empty, StringComparison.InvariantCultureIgnoreCase)
                 .Replace(GorgiasDefaults.OrderQuestionSubjectVariableCustomerName, fullCustomerName ?? string.Empty, StringComparison.InvariantCultureIgnoreCase)
                 .Trim(),
-            255);
+            GorgiasDefaults.MaxSubjectLength);
     }
 }

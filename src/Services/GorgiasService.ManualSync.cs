@@ -9,7 +9,7 @@ public partial class GorgiasService
     #region Methods
 
     /// <summary>
-    /// Queues the customer and syncs it to Gorgias right away, forcing a product history resync
+    /// Queues the customer and syncs it to Gorgias right away, forcing a resync even when the payload is unchanged
     /// </summary>
     public virtual async Task<(GorgiasCustomerSync record, GorgiasSyncResult result)> SyncCustomerManuallyAsync(int customerId)
     {

@@ -52,7 +52,7 @@ namespace MelveVo.Plugin.Misc.Gorgias.Services
             try
             {
                 var connection = CreateConnection(settings, store.Id);
-                var batchSize = Math.Clamp(settings.SyncBatchSize, 1, 500);
+                var batchSize = Math.Clamp(settings.SyncBatchSize, 1, GorgiasDefaults.MaxSyncBatchSize);
                 var records = await _customerSyncService.GetDueAsync(store.Id, DateTime.UtcNow, batchSize);
                 foreach (var record in records)
                 {

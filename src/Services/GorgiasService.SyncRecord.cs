@@ -47,7 +47,7 @@ namespace MelveVo.Plugin.Misc.Gorgias.Services
 			if (!isRegistered && !settings.SyncGuests)
 				return await SkipSyncAsync(record, settings, "Plugins.MelveVo.Gorgias.Logs.Skip.Guest");
 
-			(var request, var data) = await SyncCustomerAsync(customer, settings, store, isRegistered);
+			(var request, var data) = await GetCustomerRequestAsync(customer, settings, store, isRegistered);
 			var payloadHash = GorgiasHttpClient.GetHash(JsonConvert.SerializeObject(new
 			{
 				request,
@@ -299,7 +299,7 @@ namespace MelveVo.Plugin.Misc.Gorgias.Services
 			
 			record.GorgiasCustomerId = gorgiasCustomer.Id;
 			record.ExternalId = request.ExternalId;
-			record.Email = CommonHelper.EnsureMaximumLength(request.Email, 255);
+			record.Email = CommonHelper.EnsureMaximumLength(request.Email, GorgiasDefaults.MaxEmailLength);
 			record.PayloadHash = payloadHash;
 			record.DataVersionUtc = dataVersionUtc ?? record.DataVersionUtc;
 			record.Status = GorgiasSyncStatus.Synced;

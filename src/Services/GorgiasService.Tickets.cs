@@ -80,8 +80,7 @@ namespace MelveVo.Plugin.Misc.Gorgias.Services
             if (string.IsNullOrWhiteSpace(customerName))
                 customerName = email;
 
-            var from = await _emailAccountService.GetEmailAccountByIdAsync(_emailAccountSettings.DefaultEmailAccountId);
-            var storeEmail = from?.Email;
+            var storeEmail = (await _emailAccountService.GetEmailAccountByIdAsync(_emailAccountSettings.DefaultEmailAccountId))?.Email;
 
             var storeUrl = GetStoreUrl(store);
             var adminUrl = $"{storeUrl}Admin/Order/Edit/{order.Id}";
@@ -114,7 +113,7 @@ namespace MelveVo.Plugin.Misc.Gorgias.Services
                 Via = "email",
                 Status = "open",
                 Priority = "normal",
-                Subject = CommonHelper.EnsureMaximumLength(subject, 255),
+                Subject = CommonHelper.EnsureMaximumLength(subject, GorgiasDefaults.MaxSubjectLength),
                 ExternalId = $"nopcommerce-order-{order.Id}-{DateTimeOffset.UtcNow.ToUnixTimeSeconds()}",
                 Tags = tags.Any() ? tags : null,
                 Meta = new Dictionary<string, object>
@@ -151,7 +150,7 @@ namespace MelveVo.Plugin.Misc.Gorgias.Services
                                 ? null
                                 : [new GorgiasMessageAddress { Address = storeEmail.Trim(), Name = store?.Name }]
                         },
-                        Subject = CommonHelper.EnsureMaximumLength(subject, 255),
+                        Subject = CommonHelper.EnsureMaximumLength(subject, GorgiasDefaults.MaxSubjectLength),
                         BodyText = bodyText,
                         BodyHtml = bodyHtml
                     }

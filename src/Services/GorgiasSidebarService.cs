@@ -189,7 +189,7 @@ public class GorgiasSidebarService : IGorgiasSidebarService
                     orderby order.CreatedOnUtc descending, order.Id descending
                     select order;
 
-        return await table.Take(500).ToListAsync();
+        return await table.Take(GorgiasDefaults.SidebarMaxStatisticsOrders).ToListAsync();
     }
 
     protected virtual string GetAttributesText(string attributeDescription)
@@ -218,7 +218,7 @@ public class GorgiasSidebarService : IGorgiasSidebarService
         var accountsWithMatchingEmail = await _customerRepository.Table
             .Where(account => !account.Deleted && account.Email == email)
             .OrderBy(account => account.Id)
-            .Take(20)
+            .Take(GorgiasDefaults.SidebarMaxCustomers)
             .ToListAsync();
 
         var registeredAccounts = new List<Customer>();
@@ -316,7 +316,7 @@ public class GorgiasSidebarService : IGorgiasSidebarService
         response.Customer = customer;
 
         var paymentMethodNames = new Dictionary<string, string?>(StringComparer.InvariantCultureIgnoreCase);
-        var orderTake = Math.Clamp(settings.SidebarOrdersCount, 1, 20);
+        var orderTake = Math.Clamp(settings.SidebarOrdersCount, 1, GorgiasDefaults.SidebarMaxOrdersCount);
         foreach (var order in orders.Take(orderTake))
         {
             response.Orders.Add(await PrepareOrderAsync(order, settings, storeUrl, OverBudget, paymentMethodNames));
@@ -331,7 +331,7 @@ public class GorgiasSidebarService : IGorgiasSidebarService
             }
             else
             {
-                var returnRequests = await _returnRequestService.SearchReturnRequestsAsync(storeId: orderStoreId, customerId: account.Id, pageSize: 10);
+                var returnRequests = await _returnRequestService.SearchReturnRequestsAsync(storeId: orderStoreId, customerId: account.Id, pageSize: GorgiasDefaults.SidebarReturnRequestsCount);
                 foreach (var returnRequest in returnRequests)
                 {
                     var item = await _orderService.GetOrderItemByIdAsync(returnRequest.OrderItemId);
@@ -478,7 +478,7 @@ public class GorgiasSidebarService : IGorgiasSidebarService
                     }
                     catch
                     {
-                        // Tracking URLs are helpful but optional, so they must not affect the Gorgias action.
+                        // Tracking URLs are helpful but optional, so they must not break the sidebar.
                     }
                 }
 
